@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Browser;
 using System.Windows.Controls;
@@ -56,8 +57,8 @@ namespace Silverlight_renroto
                     {
                         // A later launch asks the running instance to come to the front, then
                         // closes its own window and skips the rest of startup.
-                        var sender = new LocalMessageSender(applicationFolder);
-                        sender.SendAsync(bringToFrontMessage);
+                        var messageSender = new LocalMessageSender(applicationFolder);
+                        messageSender.SendAsync(bringToFrontMessage);
                         this.MainWindow.Close();
                         return;
                     }

@@ -38,7 +38,7 @@ namespace Silverlight_renroto
         /// </summary>
         private void OnFrameNavigated(object sender, NavigationEventArgs e)
         {
-            var navigationService = sender as NavigationService;
+            var navigationService = sender as NavigationService ?? ((sender as Frame)?.Content as Page)?.NavigationService;
             if (navigationService != null && !isInitialized)
             {
                 IoC.Register(() => navigationService);

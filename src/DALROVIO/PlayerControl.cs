@@ -23,7 +23,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using TrackDescriptor = Silverlight_renroto.Controls.Misc.TrackDescriptor;
 using Microsoft.MediaPlatform.EnhancedMovies.Cache;
 using NExtensions.Messaging;
 using NExtensions.Connectivity;

@@ -5,6 +5,7 @@ using NExtensions.Connectivity;
 using NExtensions.InversionOfControl;
 using NExtensions.Messaging;
 using Silverlight_renroto.Core.Download;
+using Silverlight_renroto.DALROVIO;
 using Silverlight_renroto.Core.Helpers;
 using Silverlight_renroto.Core.IO;
 using Silverlight_renroto.Core.Messaging;

@@ -75,8 +75,8 @@ namespace Silverlight_renroto.Views.Movies
                     RootViewModel.Instance.Videos.Sync(IsVideoDownloading, out synchronizer);
                 // The synchronizer is the recipient, so these registrations belong to it rather
                 // than to this view model.
-                MessengerInstance.Register<DownloadStateChangedMessage>(synchronizer, t => synchronizer.Sync());
-                MessengerInstance.Register<RecordsChangedMessage>(synchronizer, t => synchronizer.Sync());
+                MessengerInstance.Register<DownloadStateChangedMessage>(synchronizer, t => synchronizer.Sync(), keepTargetAlive: true);
+                MessengerInstance.Register<RecordsChangedMessage>(synchronizer, t => synchronizer.Sync(), keepTargetAlive: true);
             }
             else
             {

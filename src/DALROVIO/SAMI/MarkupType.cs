@@ -1,0 +1,6 @@
+namespace Silverlight_renroto.DALROVIO.SAMI
+{
+    public enum MarkupType
+    {
+    }
+}
