@@ -110,15 +110,15 @@ namespace System.Windows
 
         private static Application Boot(Assembly assembly)
         {
-            var type = assembly.GetTypes().First(t => typeof(Application).IsAssignableFrom(t) && !t.IsAbstract);
             Application app;
             try
             {
-                app = (Application)Activator.CreateInstance(type);
+                app = (Application)Activator.CreateInstance(assembly.GetTypes().First(t => typeof(Application).IsAssignableFrom(t) && !t.IsAbstract));
             }
-            catch (TargetInvocationException e)
+            catch (Exception e)
             {
-                throw e.InnerException;
+                Deployment.Current.Dispatcher.Stop();
+                throw (e as TargetInvocationException)?.InnerException ?? e;
             }
             app.IsRunningOutOfBrowser = true;
             var origin = Environment.GetEnvironmentVariable("SL_ORIGIN");

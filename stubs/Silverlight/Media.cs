@@ -103,13 +103,7 @@ namespace System.Windows.Media.Imaging
 {
     public abstract class BitmapSource : ImageSource
     {
-        public void SetSource(Stream streamSource)
-        {
-            if (streamSource == null)
-            {
-                throw new ArgumentNullException(nameof(streamSource));
-            }
-        }
+        public void SetSource(Stream streamSource) { }
     }
 
     public sealed class BitmapImage : BitmapSource

@@ -27,14 +27,8 @@ namespace System.Windows
 
     public class SizeChangedEventArgs : RoutedEventArgs
     {
-        public SizeChangedEventArgs(Size previousSize, Size newSize)
-        {
-            PreviousSize = previousSize;
-            NewSize = newSize;
-        }
-
-        public Size NewSize { get; }
-        public Size PreviousSize { get; }
+        public Size NewSize { get; internal set; }
+        public Size PreviousSize { get; internal set; }
     }
 
     public abstract class UIElement : DependencyObject
@@ -126,34 +120,16 @@ namespace System.Windows
         }
 
         // The Text of the TextBlocks in this tree, for what the launcher prints.
-        internal string TreeText()
-        {
-            var texts = new List<string>();
-            CollectText(this, texts);
-            return string.Join(" | ", texts);
-        }
+        internal string TreeText() => string.Join(" | ", Texts().Where(t => t.Length > 0));
 
-        private static void CollectText(UIElement e, List<string> texts)
-        {
-            var text = (e as TextBlock)?.Text;
-            if (!string.IsNullOrWhiteSpace(text))
-            {
-                texts.Add(text.Replace('\n', ' ').Trim());
-            }
-            foreach (var child in e.TreeChildren())
-            {
-                CollectText(child, texts);
-            }
-        }
+        private IEnumerable<string> Texts() => new[] { ((this as TextBlock)?.Text ?? "").Replace('\n', ' ').Trim() }.Concat(TreeChildren().SelectMany(c => c.Texts()));
     }
 
     public class FrameworkElement : UIElement
     {
         public static readonly DependencyProperty DataContextProperty = DependencyProperty.Register("DataContext", typeof(object), typeof(FrameworkElement), null);
-        public static readonly DependencyProperty WidthProperty = DependencyProperty.Register("Width", typeof(double), typeof(FrameworkElement), new PropertyMetadata(double.NaN));
         public static readonly DependencyProperty HeightProperty = DependencyProperty.Register("Height", typeof(double), typeof(FrameworkElement), new PropertyMetadata(double.NaN));
         internal Dictionary<string, object> Names = new Dictionary<string, object>();
-        private ResourceDictionary resources;
 
         public string Name { get; set; }
         public DependencyObject Parent => parent;
@@ -164,11 +140,7 @@ namespace System.Windows
             set { SetValue(DataContextProperty, value); }
         }
 
-        public double Width
-        {
-            get { return (double)GetValue(WidthProperty); }
-            set { SetValue(WidthProperty, value); }
-        }
+        public double Width { get; set; } = double.NaN;
 
         public double Height
         {
@@ -181,11 +153,7 @@ namespace System.Windows
         public double MaxWidth { get; set; } = double.PositiveInfinity;
         public double MaxHeight { get; set; } = double.PositiveInfinity;
 
-        public ResourceDictionary Resources
-        {
-            get { return resources ?? (resources = new ResourceDictionary()); }
-            set { resources = value; }
-        }
+        public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
         public event RoutedEventHandler Loaded;
         public event SizeChangedEventHandler SizeChanged;
