@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using Xunit;
@@ -16,7 +17,6 @@ namespace Silverlight_renroto.Tests
     /// </summary>
     public sealed class AppFixture : IDisposable
     {
-        public const string DataFile = "../../../../stubs/ApiServer/data.json";
         public readonly ApiServer.Server Api = new ApiServer.Server();
         public readonly List<string> Printed = new List<string>();
 
@@ -24,10 +24,12 @@ namespace Silverlight_renroto.Tests
         {
             var home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             foreach (var dir in Directory.GetDirectories(home)) Directory.Delete(dir, true);
-            Api.Start(8778, DataFile);
+            Api.Start(8778, DataFile());
             Launcher.Printed += line => { lock (Printed) Printed.Add(line); };
             Launcher.Start(typeof(App).Assembly);
         }
+
+        public static string DataFile([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "../stubs/ApiServer/data.json");
 
         public static T Ui<T>(Func<T> f) => Launcher.Invoke(f);
 

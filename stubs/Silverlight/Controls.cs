@@ -103,6 +103,18 @@ namespace System.Windows.Controls
 
         protected virtual void OnKeyDown(KeyEventArgs e) { }
         protected virtual void OnMouseLeftButtonUp(MouseButtonEventArgs e) { }
+
+        internal void OnInput(RoutedEvent routedEvent, RoutedEventArgs e)
+        {
+            if (routedEvent == KeyDownEvent)
+            {
+                OnKeyDown((KeyEventArgs)e);
+            }
+            else if (routedEvent == MouseLeftButtonUpEvent)
+            {
+                OnMouseLeftButtonUp((MouseButtonEventArgs)e);
+            }
+        }
     }
 
     [ContentProperty("Content")]

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Controls.Primitives;
 using System.Windows.Messaging;
 using System.Windows.Threading;
@@ -67,6 +68,23 @@ namespace System.Windows
             var result = default(T);
             Invoke(() => { result = f(); });
             return result;
+        }
+
+        // The user's input: a key pressed on the focused control (else the root visual), a click
+        // (left button down, then up) on an element at a point.
+        public static void Press(Key key)
+        {
+            var args = new KeyEventArgs { Key = key };
+            Invoke(() => ((UIElement)Control.focused ?? Application.Current.RootVisual).RaiseInput(UIElement.KeyDownEvent, args, () => args.Handled));
+        }
+
+        public static void Click(UIElement element, Point position)
+        {
+            foreach (var routedEvent in new[] { UIElement.MouseLeftButtonDownEvent, UIElement.MouseLeftButtonUpEvent })
+            {
+                var args = new MouseButtonEventArgs { Position = position };
+                Invoke(() => element.RaiseInput(routedEvent, args, () => args.Handled));
+            }
         }
 
         // Stops the UI thread (raising Exit) and clears the runtime's state, so Start can run again.

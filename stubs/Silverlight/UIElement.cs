@@ -50,10 +50,37 @@ namespace System.Windows
         public event RoutedEventHandler GotFocus;
         public event RoutedEventHandler LostFocus;
 
-        // No input device here: nothing raises routed events.
-        public void AddHandler(RoutedEvent routedEvent, Delegate handler, bool handledEventsToo) { }
+        readonly List<Tuple<RoutedEvent, Delegate, bool>> handlers = new List<Tuple<RoutedEvent, Delegate, bool>>();
 
-        public void RemoveHandler(RoutedEvent routedEvent, Delegate handler) { }
+        public void AddHandler(RoutedEvent routedEvent, Delegate handler, bool handledEventsToo) => handlers.Add(Tuple.Create(routedEvent, handler, handledEventsToo));
+
+        public void RemoveHandler(RoutedEvent routedEvent, Delegate handler) => handlers.RemoveAll(h => h.Item1 == routedEvent && h.Item2 == handler);
+
+        // Input (no device here: Launcher.Press and Launcher.Click raise it): the event bubbles from
+        // this element up its parents: the event, the control's On method, then the added handlers.
+        internal void RaiseInput(RoutedEvent routedEvent, RoutedEventArgs e, Func<bool> handled)
+        {
+            e.OriginalSource = this;
+            for (var element = this; element != null; element = element.parent as UIElement)
+            {
+                if (!handled())
+                {
+                    if (routedEvent == KeyDownEvent)
+                    {
+                        element.KeyDown?.Invoke(element, (KeyEventArgs)e);
+                    }
+                    else
+                    {
+                        (routedEvent == MouseLeftButtonDownEvent ? element.MouseLeftButtonDown : element.MouseLeftButtonUp)?.Invoke(element, (MouseButtonEventArgs)e);
+                    }
+                    (element as Control)?.OnInput(routedEvent, e);
+                }
+                foreach (var h in element.handlers.Where(h => h.Item1 == routedEvent && (h.Item3 || !handled())).ToList())
+                {
+                    h.Item2.DynamicInvoke(element, e);
+                }
+            }
+        }
 
         internal void RaiseFocus(bool got)
         {
