@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
+using Silverlight_renroto.ViewModels;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,10 +25,18 @@ namespace Silverlight_renroto.Tests
         {
             var home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             foreach (var dir in Directory.GetDirectories(home)) Directory.Delete(dir, true);
-            Api.Start(8778, DataFile());
             Launcher.Printed += line => { lock (Printed) Printed.Add(line); };
             Launcher.Start(typeof(App).Assembly);
+            // A first start with the API unreachable ends on the configuration error; its retry,
+            // once the API is up, loads the configuration (StartTests reads what was seen).
+            WaitUntil(() => !RootViewModel.Instance.IsLoading && RootViewModel.Instance.PlaceHolderRetryCommand != null);
+            FirstStartMessage = Ui(() => RootViewModel.Instance.PlaceHolderMessageTitle);
+            Api.Start(8778, DataFile());
+            Ui(() => RootViewModel.Instance.PlaceHolderRetryCommand.Execute(null));
+            WaitUntil(() => RootViewModel.Instance.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState);
         }
+
+        public string FirstStartMessage { get; }
 
         public static string DataFile([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here), "../stubs/ApiServer/data.json");
 

@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.Windows;
 using Silverlight_renroto.ViewModels;
 using Xunit;
@@ -16,13 +18,32 @@ namespace Silverlight_renroto.Tests
         }
 
         [Fact]
+        public void FirstStartWithoutTheApiShowsTheConfigurationErrorAndItsRetryLoadsIt()
+        {
+            Assert.Equal("No internet connection", app.FirstStartMessage);
+            Assert.True(app.WasPrinted("navigate: /PlaceHolder/PlaceHolderPage"));
+            Assert.NotNull(Ui(() => IoCGet<Core.Services.IConfigurationManager>().ApiConfiguration));
+        }
+
+        [Fact]
         public void StartReachesTheNotSignedInPlaceholder()
         {
+            Ui(() => IoCGet<Core.Services.IUserInfoManager>().Logout().Wait(0));
             WaitUntil(() => RootViewModel.Instance.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState);
-            Assert.True(app.WasPrinted("navigate: /PlaceHolder/PlaceHolderPage"));
             Assert.Equal(PlaceHolderStates.MessageState, Ui(() => RootViewModel.Instance.PlaceHolderState));
             Assert.Equal("You are not signed in", Ui(() => RootViewModel.Instance.PlaceHolderMessageTitle));
             Assert.Same(RootViewModel.Instance.LoginCommand, Ui(() => RootViewModel.Instance.PlaceHolderRetryCommand));
         }
+
+        [Fact]
+        public void SecondLaunchBringsTheFirstToTheFrontAndCloses()
+        {
+            var launch = Process.Start(new ProcessStartInfo("mono", "Silverlight.Runtime.exe Silverlight_renroto.dll") { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.True(launch.WaitForExit(20000));
+            Assert.Contains("main window closed", launch.StandardOutput.ReadToEnd());
+            WaitUntil(() => app.WasPrinted("bring to front"));
+        }
+
+        static T IoCGet<T>() => NExtensions.InversionOfControl.IoC.Get<T>();
     }
 }
