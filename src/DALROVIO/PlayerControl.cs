@@ -480,7 +480,28 @@ namespace Silverlight_renroto.DALROVIO
             // Progress is applied again once the media opens, because it may have been recorded
             // before the template parts were available.
             HandleDownloadProgress(downloadPercentage);
+            FillTracks();
             mediaOpenedtcs.SetResult(true);
+        }
+
+        /// <summary>
+        /// The opened item's audio and caption choice (its subtitles, plus the stream's text track),
+        /// the stream's qualities and HD/SD label, and its default subtitle selected.
+        /// </summary>
+        private void FillTracks()
+        {
+            var item = CurrentPlaylistItem as RenrotoPlaylistItem;
+            var streams = ActiveAdaptiveMediaPlugin?.CurrentSegment.AvailableStreams ?? new IMediaStream[0];
+            var video = (ActiveAdaptiveMediaPlugin?.VisualElement as SmoothStreamingMediaElement)?.VideoPlaybackTrack?.Stream;
+            AudioStreams = streams.Where(s => s.Type == StreamType.Audio).ToArray();
+            CaptionStreams = streams.Where(s => s.Type == StreamType.Text).ToArray();
+            AudioTracks = item?.AudioDatas?.Select(a => new TrackDescriptor(a.DisplayName, a.Key)).ToArray();
+            CaptionTracks = (item?.Subtitles ?? new SubtitleData[0]).Select(s => new TrackDescriptor(s.DisplayName, s.Key))
+                .Concat(CaptionStreams.Take(1).Select(s => new TrackDescriptor(s.Name ?? s.Language, vmCaptionsStream))).ToArray();
+            HasLanguageChoice = AudioTracks?.Length > 1 || CaptionTracks.Length > 0;
+            AvailableVideoQualities = video?.AvailableTracks.Select(t => new VideoQuality(t.Bitrate / 1000 + " kbps", t.Index)).Prepend(new VideoQuality("Auto", null)).ToArray();
+            VideoQualityLabel = video == null ? null : IsHd ? hdLabel : sdLabel;
+            SelectedCaptionTrack = CaptionTracks.FirstOrDefault(t => t.Key == item?.DefaultSubtitle?.Key);
         }
 
         protected void OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e)

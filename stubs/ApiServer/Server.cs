@@ -292,6 +292,10 @@ namespace ApiServer
                     var read = stream.Read(buffer, 0, (int)Math.Min(buffer.Length, left));
                     response.OutputStream.Write(buffer, 0, read);
                     left -= read;
+                    if (left > 0)
+                    {
+                        System.Threading.Thread.Sleep(60); // paced, about 1 MB/s, so a download can be paused
+                    }
                 }
             }
         }

@@ -29,7 +29,7 @@ namespace NExtensions.Connectivity
         private readonly TaskCompletionSource<bool> firstCheck = new TaskCompletionSource<bool>();
         private Timer timer;
 
-        public bool HasInternetAccess { get; private set; }
+        public bool HasInternetAccess { get; private set; } = true;
 
         public void Start()
         {
@@ -38,9 +38,12 @@ namespace NExtensions.Connectivity
             timer = new Timer(_ => Check(), null, PollMilliseconds, PollMilliseconds);
         }
 
-        public Task<bool> WaitFirstInternetCheck()
+        public async Task<bool> WaitFirstInternetCheck()
         {
-            return firstCheck.Task;
+            await firstCheck.Task;
+            var check = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Deployment.Current.Dispatcher.BeginInvoke(() => { Check(); check.SetResult(HasInternetAccess); });
+            return await check.Task;
         }
 
         private void Check()
@@ -49,7 +52,7 @@ namespace NExtensions.Connectivity
             var access = string.IsNullOrEmpty(forced) ? NetworkInterface.GetIsNetworkAvailable() : forced == "1";
             lock (firstCheck)
             {
-                var changed = firstCheck.Task.IsCompleted && access != HasInternetAccess;
+                var changed = access != HasInternetAccess;
                 HasInternetAccess = access;
                 firstCheck.TrySetResult(access);
                 if (!changed)

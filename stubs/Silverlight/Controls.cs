@@ -425,17 +425,23 @@ namespace System.Windows.Controls
                     MediaFailed?.Invoke(this, new ExceptionRoutedEventArgs(new ArgumentNullException("source")));
                     return;
                 }
+                Launcher.Print("media: played " + (source?.OriginalString ?? "stream"));
                 MediaOpened?.Invoke(this, args);
                 MediaEnded?.Invoke(this, args);
             });
         }
     }
 
-    // Shown in a Popup, as in Silverlight; setting DialogResult closes it.
+    // Shown in a Popup, as in Silverlight; setting DialogResult closes it. Its template has the Overlay part.
     public class ChildWindow : ContentControl
     {
         private Popup popup;
         private bool? dialogResult;
+
+        public ChildWindow()
+        {
+            Template = (ControlTemplate)XamlReader.Load("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'><Grid x:Name='Overlay'/></ControlTemplate>");
+        }
 
         public object Title { get; set; }
 
@@ -458,6 +464,7 @@ namespace System.Windows.Controls
             {
                 popup = new Popup { IsChildWindow = true, Child = this, IsOpen = true };
                 Launcher.Print("window opened: " + Title + " -- " + TreeText());
+                Focus();
             }
         }
 

@@ -140,6 +140,10 @@ namespace System.Windows
                 return;
             }
             IsLoaded = false;
+            if (Control.focused == this)
+            {
+                Control.focused = null;
+            }
             foreach (var child in TreeChildren())
             {
                 child.Unload();
@@ -149,7 +153,7 @@ namespace System.Windows
         // The Text of the TextBlocks in this tree, for what the launcher prints.
         internal string TreeText() => string.Join(" | ", Texts().Where(t => t.Length > 0));
 
-        private IEnumerable<string> Texts() => new[] { ((this as TextBlock)?.Text ?? "").Replace('\n', ' ').Trim() }.Concat(TreeChildren().SelectMany(c => c.Texts()));
+        private IEnumerable<string> Texts() => Visibility == Visibility.Collapsed ? Enumerable.Empty<string>() : new[] { ((this as TextBlock)?.Text ?? "").Replace('\n', ' ').Trim() }.Concat(TreeChildren().SelectMany(c => c.Texts()));
     }
 
     public class FrameworkElement : UIElement
