@@ -3,18 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
 using GalaSoft.MvvmLight.Messaging;
 using NExtensions.InversionOfControl;
-using NExtensions.Navigation;
 using Silverlight_renroto.Core.Messaging;
 using Silverlight_renroto.Core.Model;
 using Silverlight_renroto.Core.Resources;
@@ -22,7 +16,6 @@ using Silverlight_renroto.Core.Services;
 using Silverlight_renroto.UserControls;
 using Silverlight_renroto.Utils;
 using Silverlight_renroto.ViewModels;
-using Silverlight_renroto.Views.Player;
 using TELRENO.Common;
 using Xunit;
 using static Silverlight_renroto.Tests.AppFixture;
@@ -40,18 +33,13 @@ namespace Silverlight_renroto.Tests
             this.app = app;
         }
 
-        static RootViewModel Root => RootViewModel.Instance;
-        static IUserInfoManager User => IoC.Get<IUserInfoManager>();
-        static string Page => IoC.Get<CustomNavigationService>().CurrentUri.ToString();
-        static PlayerViewModel Player => (PlayerViewModel)((FrameworkElement)((FrameworkElement)Application.Current.RootVisual).FindName("player")).DataContext;
-
         [Fact]
         public void MyMoviesSignsInWithTheTokenAndShowsTheFilms()
         {
             Ui(() => User.Logout());
-            WaitUntil(() => Root.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState && Page == "/PlaceHolder/PlaceHolderPage");
+            WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState && PageUri == "/PlaceHolder/PlaceHolderPage");
             Link("renroto://mymovies?token=token-alice");
-            WaitUntil(() => Root.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState && Root.Videos.Count == 4 && Page == "/Movies/MoviesPage", 20);
+            WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState && RootModel.Videos.Count == 4 && PageUri == "/Movies/MoviesPage", 20);
             Assert.Equal("token-alice", Ui(() => User.AuthenticationToken));
             Assert.Equal("alice@example.com", Ui(() => User.UserInfos.Email));
         }
@@ -59,10 +47,10 @@ namespace Silverlight_renroto.Tests
         [Fact]
         public void MyPlaylistsShowsThePlaylists()
         {
-            SignIn();
-            Ui(() => Root.CurrentPage = RootViewModel.NavigationPage.MyVideos);
+            SignInAlice();
+            Ui(() => RootModel.CurrentPage = RootViewModel.NavigationPage.MyVideos);
             Link("renroto://myplaylists");
-            WaitUntil(() => Page == "/Playlists/PlaylistsPage" && Root.Playlists.Count == 2);
+            WaitUntil(() => PageUri == "/Playlists/PlaylistsPage" && RootModel.Playlists.Count == 2);
         }
 
         [Theory]
@@ -70,45 +58,45 @@ namespace Silverlight_renroto.Tests
         [InlineData("", true)]
         public void PlayMovieAsksTheParentalCodeThenPlaysFromTheTimeCode(string query, bool asksToResume)
         {
-            SignIn();
+            SignInAlice();
             ClosePlayer();
-            var count = PrintedCount();
+            var count = app.PrintedCount;
             Link("renroto://play/movie/f2" + query);
             EnterParentalCode();
             if (asksToResume)
             {
-                Click(Window<MessageWindow>(w => (string)w.Title == TextResources.Instance["continue_playback_warning_title"]));
+                Click(WaitForMessage(TextResources.Instance["continue_playback_warning_title"]), "OKButton");
             }
-            WaitUntil(() => Root.IsShowPlayer && Player.CurrentVideo?.Id == "f2");
-            Assert.Equal(1800, Ui(() => Player.StartPosition));
-            Assert.Equal(asksToResume ? 2 : 1, PrintedSince(count).Count(l => l.StartsWith("window opened:")));
+            WaitUntil(() => RootModel.IsShowPlayer && PlayerModel.CurrentVideo?.Id == "f2");
+            Assert.Equal(1800, Ui(() => PlayerModel.StartPosition));
+            Assert.Equal(asksToResume ? 2 : 1, app.PrintedSince(count).Count(l => l.StartsWith("window opened:")));
             ClosePlayer();
         }
 
         [Fact]
         public void PlayPlaylistPlaysItsFirstFilm()
         {
-            SignIn();
+            SignInAlice();
             ClosePlayer();
-            WaitUntil(() => Root.Playlists.Count == 2);
+            WaitUntil(() => RootModel.Playlists.Count == 2);
             Link("renroto://play/playlist/1");
             EnterParentalCode();
-            WaitUntil(() => Root.IsShowPlayer || Open<MessageWindow>() != null);
-            if (!Ui(() => Root.IsShowPlayer))
+            WaitUntil(() => RootModel.IsShowPlayer || OpenedPopup<MessageWindow>() != null);
+            if (!Ui(() => RootModel.IsShowPlayer))
             {
-                Click(Window<MessageWindow>()); // resume or licence warning, as a play from the list asks
+                Click(WaitForPopup<MessageWindow>(), "OKButton"); // resume or licence warning, as a play from the list asks
             }
-            WaitUntil(() => Player.CurrentVideo?.Id == "f2" && Player.Playlist?.Id == 1);
+            WaitUntil(() => PlayerModel.CurrentVideo?.Id == "f2" && PlayerModel.Playlist?.Id == 1);
             ClosePlayer();
         }
 
         [Fact]
         public void DownloadMovieDownloadsTheFilm()
         {
-            SignIn();
+            SignInAlice();
             RemoveDownload("f4");
             Link("renroto://download/movie/f4");
-            WaitUntil(() => Root.Videos.Single(v => v.Id == "f4").DownloadState == DownloadState.DOWNLOADED, 60);
+            WaitUntil(() => RootModel.Videos.Single(v => v.Id == "f4").DownloadState == DownloadState.DOWNLOADED, 60);
             Assert.Single(Ui(() => IoC.Get<IRecordedVideosManager>().RecordedVideos.Where(v => v.Id == "f4").ToList()));
             RemoveDownload("f4");
         }
@@ -116,10 +104,10 @@ namespace Silverlight_renroto.Tests
         [Fact]
         public void RefreshReloadsTheFilms()
         {
-            SignIn();
-            Ui(() => Root.Videos.RemoveAt(0));
+            SignInAlice();
+            Ui(() => RootModel.Videos.RemoveAt(0));
             Link("renroto://refresh");
-            WaitUntil(() => Root.Videos.Count == 4);
+            WaitUntil(() => RootModel.Videos.Count == 4);
         }
 
         [Theory]
@@ -131,19 +119,19 @@ namespace Silverlight_renroto.Tests
         {
             if (signedIn)
             {
-                SignIn();
+                SignInAlice();
             }
             else
             {
                 Ui(() => User.Logout());
             }
-            WaitUntil(() => !Root.IsLoading && (signedIn || Page == "/PlaceHolder/PlaceHolderPage"));
-            Func<string> state = () => Root.UserAuthenticated + " " + Page + " " + Root.IsShowPlayer + " " + IoC.Get<IRecordedVideosManager>().RecordedVideos.Count() + " " + User.AuthenticationToken;
+            WaitUntil(() => !RootModel.IsLoading && (signedIn || PageUri == "/PlaceHolder/PlaceHolderPage"));
+            Func<string> state = () => RootModel.UserAuthenticated + " " + PageUri + " " + RootModel.IsShowPlayer + " " + IoC.Get<IRecordedVideosManager>().RecordedVideos.Count() + " " + User.AuthenticationToken;
             var before = Ui(state);
-            var count = PrintedCount();
+            var count = app.PrintedCount;
             Link(link);
             Assert.Equal(before, Ui(state));
-            Assert.DoesNotContain(PrintedSince(count), l => l.StartsWith("navigate") || l.StartsWith("window") || l.Contains("error"));
+            Assert.DoesNotContain(app.PrintedSince(count), l => l.StartsWith("navigate") || l.StartsWith("window") || l.Contains("error"));
         }
 
         [Theory]
@@ -194,12 +182,12 @@ namespace Silverlight_renroto.Tests
                     {
                         configuration.XapUri = xap;
                         Application.Current.MainWindow.Closing += keepOpen;
-                        return (Task)typeof(RootViewModel).GetMethod("TryUpdateApplication", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Root, null);
+                        return (Task)typeof(RootViewModel).GetMethod("TryUpdateApplication", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(RootModel, null);
                     });
-                    var message = Window<MessageWindow>(w => (string)w.Title == TextResources.Instance["update_title"]);
+                    var message = WaitForMessage(TextResources.Instance["update_title"]);
                     Assert.Equal(TextResources.Instance["update_message"], Ui(() => message.Subtitle));
                     Assert.Equal(0, closes);
-                    Click(message);
+                    Click(message, "OKButton");
                     Assert.True(update.Wait(10000));
                     Assert.Equal(1, closes);
                     Assert.True(app.WasPrinted("main window close cancelled"));
@@ -223,10 +211,10 @@ namespace Silverlight_renroto.Tests
             Ui(() => { }); // the report to the page, queued by the handler, has run
             Assert.False(app.WasPrinted("unhandled error: System.InvalidOperationException: deep link test error"));
             Assert.False(app.WasPrinted("HTML bridge"));
-            SignIn();
-            Ui(() => Root.Videos.RemoveAt(0));
+            SignInAlice();
+            Ui(() => RootModel.Videos.RemoveAt(0));
             Link("renroto://refresh");
-            WaitUntil(() => Root.Videos.Count == 4);
+            WaitUntil(() => RootModel.Videos.Count == 4);
         }
 
         /// <summary>Leaves the link where the protocol handler does and waits until the program has taken it.</summary>
@@ -249,73 +237,28 @@ namespace Silverlight_renroto.Tests
             }
         }
 
-        static void SignIn()
-        {
-            if (Ui(() => User.UserInfos?.Email != "alice@example.com" || Root.UserAuthenticated != UserAuthenticatedStates.AuthenticatedState))
-            {
-                Ui(() => Root.Login("alice@example.com", "alice123"));
-            }
-            WaitUntil(() => Root.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState && Root.Videos.Count == 4 && !Root.IsLoading, 20);
-        }
-
         /// <summary>Closes the player, waits for its last ping, and puts f2's time code back to the data's 1800 s.</summary>
         static void ClosePlayer()
         {
-            if (Ui(() => Player.CurrentVideo != null))
+            if (Ui(() => PlayerModel.CurrentVideo != null))
             {
                 var pings = Pings();
                 Ui(() => Messenger.Default.Send(new ClosePlayerMessage()));
-                WaitUntil(() => !Root.IsShowPlayer && Pings() > pings);
+                WaitUntil(() => !RootModel.IsShowPlayer && Pings() > pings);
             }
             Ui(() => IoC.Get<ITrackingWebService>().TracePlayerActionAsync(PlayerPingType.Seek, "f2", TimeSpan.FromSeconds(1800))).Wait();
         }
 
-        static int Pings()
-        {
-            using (var web = new WebClient())
-            {
-                return web.DownloadString("http://127.0.0.1:8778/debug/pings").Split(new[] { "\"user\"" }, StringSplitOptions.None).Length;
-            }
-        }
-
         static void RemoveDownload(string id)
         {
-            var video = Ui(() => Root.Videos.Single(v => v.Id == id));
+            var video = Ui(() => RootModel.Videos.Single(v => v.Id == id));
             if (Ui(() => video.DownloadState != DownloadState.NOT_AVAILABLE))
             {
                 Ui(() => video.DeleteCommand.Execute(null));
-                Click(Window<MessageWindow>(w => (string)w.Title == TextResources.Instance["confirm_delete_title"]));
+                Click(WaitForMessage(TextResources.Instance["confirm_delete_title"]), "OKButton");
                 WaitUntil(() => video.DownloadState == DownloadState.NOT_AVAILABLE);
             }
             Ui(() => IoC.Get<IRecordedVideosManager>().RemoveRecord(IoC.Get<IRecordedVideosManager>().RecordedVideos.FirstOrDefault(v => v.Id == id)));
-        }
-
-        static void EnterParentalCode()
-        {
-            var window = Window<ParentalCodeWindow>();
-            Ui(() =>
-            {
-                var box = (PasswordBox)window.FindName("ParentalPasswordBox");
-                box.Password = "1234";
-                box.Focus();
-            });
-            Launcher.Press(Key.Enter);
-        }
-
-        static T Open<T>(Func<T, bool> which = null) where T : ChildWindow
-        {
-            return VisualTreeHelper.GetOpenPopups().Select(p => p.Child).OfType<T>().FirstOrDefault(w => which?.Invoke(w) ?? true);
-        }
-
-        static T Window<T>(Func<T, bool> which = null) where T : ChildWindow
-        {
-            WaitUntil(() => Open(which) != null);
-            return Ui(() => Open(which));
-        }
-
-        static void Click(ChildWindow window)
-        {
-            Ui(() => typeof(ButtonBase).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window.FindName("OKButton"), null));
         }
 
         /// <summary>A second API replacement serving a copy of the data with another appVersion.</summary>
@@ -335,16 +278,6 @@ namespace Silverlight_renroto.Tests
                 server.Stop();
                 Directory.Delete(folder, true);
             }
-        }
-
-        int PrintedCount()
-        {
-            lock (app.Printed) return app.Printed.Count;
-        }
-
-        List<string> PrintedSince(int count)
-        {
-            lock (app.Printed) return app.Printed.Skip(count).ToList();
         }
     }
 }

@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GalaSoft.MvvmLight.Messaging;
+using NExtensions;
 using NExtensions.FolderBrowser;
 using NExtensions.InversionOfControl;
 using Silverlight_renroto.Core.Download;
@@ -38,24 +35,17 @@ namespace Silverlight_renroto.Tests
             this.app = app;
             Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "1");
             WaitUntil(() => IoC.Get<NExtensions.Connectivity.INetworkConnectivity>().HasInternetAccess);
-            if (Ui(() => RootViewModel.Instance.AccountName != "Alice Martin" || RootViewModel.Instance.UserAuthenticated != UserAuthenticatedStates.AuthenticatedState))
-            {
-                var login = Ui(() => RootViewModel.Instance.Login("alice@example.com", "alice123"));
-                WaitUntil(() => login.IsCompleted);
-            }
-            WaitUntil(() => !RootViewModel.Instance.IsLoading && RootViewModel.Instance.Videos.Count == 4 && RootViewModel.Instance.UserPlaylists != null);
+            SignInAlice();
             Dispose();
         }
 
         /// <summary>No download left, and no notification of another test's downloads queued (5 s each).</summary>
         public void Dispose()
         {
+            ClearDownloads();
             Ui(() =>
             {
-                var records = IoC.Get<IRecordedVideosManager>();
-                foreach (var video in records.RecordedVideos)
-                    records.RemoveRecord(video);
-                foreach (var vm in RootViewModel.Instance.Videos)
+                foreach (var vm in RootModel.Videos)
                 {
                     vm.DownloadState = DownloadState.NOT_AVAILABLE;
                     vm.DownloadProgress = 0;
@@ -67,23 +57,7 @@ namespace Silverlight_renroto.Tests
 
         static string Folder => Ui(() => IoC.Get<ISettingsManager>().VideoStoreRoot);
 
-        static VideoViewModel Film(string id) => Ui(() => RootViewModel.Instance.Videos.First(v => v.Id == id));
-
-        static T Open<T>() where T : class => Ui(() => VisualTreeHelper.GetOpenPopups().Select(p => p.Child).OfType<T>().LastOrDefault());
-
-        static void Click(UIElement root, string name) => Ui(() =>
-        {
-            var button = Find(root).OfType<ButtonBase>().First(b => b.Name == name || b.Content as string == name);
-            typeof(ButtonBase).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, null);
-        });
-
-        static IEnumerable<UIElement> Find(UIElement e) => new[] { e }.Concat(Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(e)).SelectMany(i => Find((UIElement)VisualTreeHelper.GetChild(e, i))));
-
-        static MessageWindow Message(string title)
-        {
-            WaitUntil(() => Open<MessageWindow>()?.Title as string == title);
-            return Open<MessageWindow>();
-        }
+        static VideoViewModel Film(string id) => Ui(() => RootModel.Videos.First(v => v.Id == id));
 
         static VideoViewModel Download(string id, bool wait = true)
         {
@@ -94,17 +68,10 @@ namespace Silverlight_renroto.Tests
             return film;
         }
 
-        static int Pings(string id) => Regex.Matches(new WebClient().DownloadString("http://127.0.0.1:8778/debug/pings"), "\"type\":\"Download\",\"videoId\":\"" + id + "\"").Count;
-
-        List<string> PrintedSince(int start)
-        {
-            lock (app.Printed) return app.Printed.Skip(start).ToList();
-        }
-
         [Fact]
         public void DownloadRecordsTheFilmFetchesItsFilesAndReportsProgressAndNotifications()
         {
-            int start = app.Printed.Count, pings = Pings("f1"), recordsChanged = 0;
+            int start = app.PrintedCount, pings = Pings("Download", "f1"), recordsChanged = 0;
             var recipient = new object();
             Messenger.Default.Register<RecordsChangedMessage>(recipient, m => recordsChanged++, true);
             Assert.NotNull(Ui(() => ((BitmapImage)Film("f1").Poster).UriSource));
@@ -120,10 +87,10 @@ namespace Silverlight_renroto.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(DataFile()), "files/media/sample.mp4")), File.ReadAllBytes(Path.Combine(Folder, "f1.mp4")));
             Assert.All(new[] { "f1_thumbnail", "f1_en.smi", "f1_fr.xml" }, f => Assert.True(File.Exists(Path.Combine(Folder, f))));
             Assert.Null(Ui(() => ((BitmapImage)film.Poster).UriSource));
-            WaitUntil(() => Pings("f1") == pings + 1);
+            WaitUntil(() => Pings("Download", "f1") == pings + 1);
 
-            WaitUntil(() => PrintedSince(start).Contains("notification: The Long Road | Download complete"), 30);
-            var shown = PrintedSince(start).Where(l => l.StartsWith("notification")).ToList();
+            WaitUntil(() => app.PrintedSince(start).Contains("notification: The Long Road | Download complete"), 30);
+            var shown = app.PrintedSince(start).Where(l => l.StartsWith("notification")).ToList();
             for (int i = 1; i < shown.Count; i++)
                 Assert.True(shown[i] == "notification closed" || shown[i - 1] == "notification closed", "two notifications at once");
             Assert.Equal(new[] { "Download in progress", "Ready to play", "Download complete" }, shown.Where(l => l.StartsWith("notification: The Long Road")).Select(l => l.Split('|')[1].Trim()));
@@ -157,18 +124,18 @@ namespace Silverlight_renroto.Tests
         public void DeleteAsksFirstCancelKeepsTheFilmAndOkRemovesItsFiles()
         {
             // Not recorded: no confirmation, nothing happens.
-            int start = app.Printed.Count;
+            int start = app.PrintedCount;
             Ui(() => Film("f4").DeleteCommand.Execute(null));
-            Assert.DoesNotContain(PrintedSince(start), l => l.StartsWith("window opened"));
+            Assert.DoesNotContain(app.PrintedSince(start), l => l.StartsWith("window opened"));
 
             var film = Download("f1");
             Ui(() => film.DeleteCommand.Execute(null));
-            Click(Message("Delete this download?"), "CancelButton");
+            Click(WaitForMessage("Delete this download?"), "CancelButton");
             Assert.Equal(DownloadState.DOWNLOADED, Ui(() => film.DownloadState));
             Assert.True(File.Exists(Path.Combine(Folder, "f1.mp4")));
 
             Ui(() => film.DeleteCommand.Execute(null));
-            Click(Message("Delete this download?"), "OKButton");
+            Click(WaitForMessage("Delete this download?"), "OKButton");
             WaitUntil(() => film.DownloadState == DownloadState.NOT_AVAILABLE);
             Assert.Empty(Directory.GetFiles(Folder, "f1*"));
             Assert.Empty(Ui(() => IoC.Get<IRecordedVideosManager>().RecordedVideos));
@@ -178,16 +145,16 @@ namespace Silverlight_renroto.Tests
         public void DownloadsPageListsDownloadingFilmsAndReturnsToTheFilmsWhenTheLastEnds()
         {
             var film = Download("f1", false);
-            WaitUntil(() => RootViewModel.Instance.DownloadsCount == 1);
-            Ui(() => RootViewModel.Instance.CurrentPage = RootViewModel.NavigationPage.MyDownloads);
-            var page = Ui(() => (MoviesViewModel)((FrameworkElement)((ContentControl)((FrameworkElement)Application.Current.RootVisual).FindName("frame")).Content).DataContext);
+            WaitUntil(() => RootModel.DownloadsCount == 1);
+            Ui(() => RootModel.CurrentPage = RootViewModel.NavigationPage.MyDownloads);
+            var page = Ui(() => (MoviesViewModel)ShownPage.DataContext);
             WaitUntil(() => page.Videos.Count == 1);
             Assert.Same(film, Ui(() => page.Videos.Single()));
-            int start = app.Printed.Count;
+            int start = app.PrintedCount;
             WaitUntil(() => film.DownloadState == DownloadState.DOWNLOADED, 20);
-            WaitUntil(() => PrintedSince(start).Contains("navigate: /Movies/MoviesPage"));
-            Assert.Equal(RootViewModel.NavigationPage.MyVideos, Ui(() => RootViewModel.Instance.CurrentPage));
-            WaitUntil(() => RootViewModel.Instance.DownloadsCount == 0);
+            WaitUntil(() => app.PrintedSince(start).Contains("navigate: /Movies/MoviesPage"));
+            Assert.Equal(RootViewModel.NavigationPage.MyVideos, Ui(() => RootModel.CurrentPage));
+            WaitUntil(() => RootModel.DownloadsCount == 0);
         }
 
         [Fact]
@@ -216,8 +183,8 @@ namespace Silverlight_renroto.Tests
             {
                 var folderBrowser = OpenFolderBrowser(out var settingsText);
                 Assert.Contains("Version " + Ui(() => IoC.Get<ISettingsManager>().Version) + " | Dossier des téléchargements | " + original, settingsText);
-                Ui(() => ((FolderBrowserControl)folderBrowser.FindName("folderBrowser")).SelectFolder(other));
-                Assert.Null(Open<FolderBrowserChildWindow>());
+                Ui(() => Find<FolderBrowserControl>(folderBrowser, "folderBrowser").SelectFolder(other));
+                Assert.Null(OpenedPopup<FolderBrowserChildWindow>());
                 Assert.Equal(other, Folder);
                 Assert.Equal(other, new SettingsManager().VideoStoreRoot);
             }
@@ -231,27 +198,27 @@ namespace Silverlight_renroto.Tests
         public void SettingsAndTheFolderBrowserCloseOnCancelOrAClickOutside()
         {
             OpenFolderBrowser(out _);
-            Ui(() => ((FolderBrowserControl)Open<FolderBrowserChildWindow>().FindName("folderBrowser")).Cancel());
-            Assert.Null(Open<FolderBrowserChildWindow>());
+            Ui(() => Find<FolderBrowserControl>(OpenedPopup<FolderBrowserChildWindow>(), "folderBrowser").Cancel());
+            Assert.Null(OpenedPopup<FolderBrowserChildWindow>());
             var window = OpenFolderBrowser(out _);
-            Launcher.Click(Ui(() => Find(window).OfType<FrameworkElement>().Single(e => e.Name == "Overlay")), new Point(5, 5));
-            Assert.Null(Open<FolderBrowserChildWindow>());
+            Launcher.Click(Ui(() => window.Descendants<FrameworkElement>().Single(e => e.Name == "Overlay")), new Point(5, 5));
+            Assert.Null(OpenedPopup<FolderBrowserChildWindow>());
 
-            Ui(() => RootViewModel.Instance.UserInfoClickedCommand.Execute(null));
-            Click(Open<MenuUserControl>(), "Paramètres");
-            Assert.NotNull(Open<SettingsUserControl>());
+            Ui(() => RootModel.UserInfoClickedCommand.Execute(null));
+            Click(OpenedPopup<MenuUserControl>(), "Paramètres");
+            Assert.NotNull(OpenedPopup<SettingsUserControl>());
             Launcher.Click(Ui(() => Application.Current.RootVisual), new Point(5, 500));
-            Assert.Null(Open<SettingsUserControl>());
+            Assert.Null(OpenedPopup<SettingsUserControl>());
         }
 
         FolderBrowserChildWindow OpenFolderBrowser(out string settingsText)
         {
-            int start = app.Printed.Count;
-            Ui(() => RootViewModel.Instance.UserInfoClickedCommand.Execute(null));
-            Click(Open<MenuUserControl>(), "Paramètres");
-            settingsText = PrintedSince(start).Last(l => l.StartsWith("popup opened: "));
-            Click(Open<SettingsUserControl>(), "Changer de dossier");
-            return Open<FolderBrowserChildWindow>();
+            int start = app.PrintedCount;
+            Ui(() => RootModel.UserInfoClickedCommand.Execute(null));
+            Click(OpenedPopup<MenuUserControl>(), "Paramètres");
+            settingsText = app.PrintedSince(start).Last(l => l.StartsWith("popup opened: "));
+            Click(OpenedPopup<SettingsUserControl>(), "Changer de dossier");
+            return OpenedPopup<FolderBrowserChildWindow>();
         }
 
         [Fact]
@@ -267,7 +234,7 @@ namespace Silverlight_renroto.Tests
             {
                 var film = Download("f1", false);
                 Ui(() => Application.Current.MainWindow.Close());
-                Click(Message("A download is in progress"), "CancelButton");
+                Click(WaitForMessage("A download is in progress"), "CancelButton");
                 Assert.Equal(new[] { true }, cancelled);
                 Assert.Equal(0, playerClosed);
 
@@ -293,18 +260,18 @@ namespace Silverlight_renroto.Tests
             Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "0");
             try
             {
-                WaitUntil(() => RootViewModel.Instance.IsOffline);
+                WaitUntil(() => RootModel.IsOffline);
                 Ui(() => Film("f2").DownloadCommand.Execute(null));
-                Click(Message("You are offline"), "OKButton");
+                Click(WaitForMessage("You are offline"), "OKButton");
                 Ui(() => film.ResumeDownloadCommand.Execute(null));
-                Click(Message("You are offline"), "OKButton");
+                Click(WaitForMessage("You are offline"), "OKButton");
                 Assert.Equal(DownloadState.NOT_AVAILABLE, Ui(() => Film("f2").DownloadState));
                 Assert.Equal(DownloadState.PAUSED, Ui(() => film.DownloadState));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "1");
-                WaitUntil(() => !RootViewModel.Instance.IsOffline);
+                WaitUntil(() => !RootModel.IsOffline);
             }
         }
 
@@ -322,7 +289,7 @@ namespace Silverlight_renroto.Tests
                     video.State = state;
                     Messenger.Default.Send(new RecordsChangedMessage());
                 });
-                Assert.Equal(counted, Ui(() => RootViewModel.Instance.DownloadsCount));
+                Assert.Equal(counted, Ui(() => RootModel.DownloadsCount));
                 Assert.Equal(listed, Ui(() => filter.Invoke(null, new object[] { new VideoViewModel(video) { DownloadState = state } })));
             }
             Ui(() => video.State = DownloadState.DOWNLOADED);

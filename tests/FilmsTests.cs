@@ -1,10 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GalaSoft.MvvmLight.Messaging;
 using NExtensions.InversionOfControl;
@@ -26,8 +24,6 @@ namespace Silverlight_renroto.Tests
     public class FilmsTests
     {
         readonly AppFixture app;
-        const string Host = "http://127.0.0.1:8778/";
-        static RootViewModel Root => RootViewModel.Instance;
 
         public FilmsTests(AppFixture app)
         {
@@ -37,10 +33,10 @@ namespace Silverlight_renroto.Tests
         [Fact]
         public void FilmsPageListsTheUsersFilmsNewestFirstWithTheirTexts()
         {
-            SignInAlice();
-            WaitUntil(() => Page() is MoviesPage);
-            var films = Ui(() => ((MoviesViewModel)Page().DataContext).Videos);
-            Assert.Same(Root.Videos, films);
+            SignInAliceAtTheDataTimeCodes();
+            WaitUntil(() => ShownPage is MoviesPage);
+            var films = Ui(() => ((MoviesViewModel)ShownPage.DataContext).Videos);
+            Assert.Same(RootModel.Videos, films);
             Assert.Equal(new[] { "f2", "f3", "f1", "f4" }, films.Select(v => v.Id));
             var f1 = films[2];
             Assert.Equal("The Long Road", f1.Title);
@@ -62,46 +58,46 @@ namespace Silverlight_renroto.Tests
         [Fact]
         public void UserWithoutFilmsGetsThePlaceholderWhoseLinkOpensTheWebsite()
         {
-            SignIn("bob@example.com", "bob123", () => Root.PlaceHolderMessageTitle == "You have no films yet");
-            Assert.Empty(Root.Videos);
-            Assert.Equal(PlaceHolderStates.MessageState, Root.PlaceHolderState);
-            Assert.Equal("Go to the website", Root.PlaceHolderRetryText);
-            Assert.Contains("browser: " + Host, PrintedBy(() => Root.PlaceHolderRetryCommand.Execute(null)));
+            SignIn("bob@example.com", "bob123", () => RootModel.PlaceHolderMessageTitle == "You have no films yet");
+            Assert.Empty(RootModel.Videos);
+            Assert.Equal(PlaceHolderStates.MessageState, RootModel.PlaceHolderState);
+            Assert.Equal("Go to the website", RootModel.PlaceHolderRetryText);
+            Assert.Contains("browser: " + Host, PrintedBy(() => RootModel.PlaceHolderRetryCommand.Execute(null)));
         }
 
         [Fact]
         public void PlaylistsPageListsThePlaylistsWithTheirCounts()
         {
-            SignInAlice();
-            Ui(() => Root.CurrentPage = RootViewModel.NavigationPage.MyPlaylists);
-            WaitUntil(() => Page() is PlaylistsPage);
-            var playlists = Ui(() => ((PlaylistsViewModel)Page().DataContext).Playlists);
-            Assert.Same(Root.Playlists, playlists);
+            SignInAliceAtTheDataTimeCodes();
+            Ui(() => RootModel.CurrentPage = RootViewModel.NavigationPage.MyPlaylists);
+            WaitUntil(() => ShownPage is PlaylistsPage);
+            var playlists = Ui(() => ((PlaylistsViewModel)ShownPage.DataContext).Playlists);
+            Assert.Same(RootModel.Playlists, playlists);
             Assert.Equal(new[] { "Weekend 2 films", "Documentaries 1 film" }, playlists.Select(p => p.Name + " " + p.VideosCountText));
             Assert.Equal(new[] { "f2", "f1" }, playlists[0].Videos.Select(v => v.Id));
             Assert.All(playlists, p => Assert.False(p.IsExpanded));
-            Assert.True(Root.CanDisplayPlaylistsPage);
+            Assert.True(RootModel.CanDisplayPlaylistsPage);
         }
 
         [Fact]
         public void LastPlayedPanelClosesAndContinuesFromTheTimeCode()
         {
-            SignInAlice();
-            Assert.Equal("f2", Root.LastPlayedVideo.Id);
-            Assert.True(Root.CanDisplayLastPlayedVideo);
-            Ui(() => Root.CloseLastPlayedVideoPanelCommand.Execute(null));
-            Assert.False(Root.CanDisplayLastPlayedVideo);
+            SignInAliceAtTheDataTimeCodes();
+            Assert.Equal("f2", RootModel.LastPlayedVideo.Id);
+            Assert.True(RootModel.CanDisplayLastPlayedVideo);
+            Ui(() => RootModel.CloseLastPlayedVideoPanelCommand.Execute(null));
+            Assert.False(RootModel.CanDisplayLastPlayedVideo);
             Ui(() => Messenger.Default.Send(new UpdateListMessage()));
-            WaitUntil(() => Root.CanDisplayLastPlayedVideo);
+            WaitUntil(() => RootModel.CanDisplayLastPlayedVideo);
 
             VideoPlayMessage played = null;
             var recipient = new object();
             Messenger.Default.Register<VideoPlayMessage>(recipient, m => played = m);
             try
             {
-                Ui(() => Root.ContinuePlaybackCommand.Execute(null));
-                EnterParentalCode("1234");
-                WaitUntil(() => played != null && Root.IsShowPlayer);
+                Ui(() => RootModel.ContinuePlaybackCommand.Execute(null));
+                EnterParentalCode();
+                WaitUntil(() => played != null && RootModel.IsShowPlayer);
             }
             finally
             {
@@ -112,54 +108,54 @@ namespace Silverlight_renroto.Tests
             }
             Assert.Equal("f2", played.PlayedVideo.Id);
             Assert.Equal(1800, played.StartPosition);
-            Assert.False(Root.CanDisplayLastPlayedVideo);
+            Assert.False(RootModel.CanDisplayLastPlayedVideo);
         }
 
         [Fact]
         public void UpdateListMessageReloadsTheLists()
         {
-            SignInAlice();
+            SignInAliceAtTheDataTimeCodes();
             Ui(() =>
             {
-                Root.Videos.RemoveAt(2);
-                Root.Playlists.Clear();
+                RootModel.Videos.RemoveAt(2);
+                RootModel.Playlists.Clear();
                 Messenger.Default.Send(new UpdateListMessage());
             });
-            WaitUntil(() => Root.Videos.Count == 4 && Root.Playlists.Count == 2 && !Root.IsLoading);
-            Assert.Equal(new[] { "f2", "f3", "f1", "f4" }, Root.Videos.Select(v => v.Id));
+            WaitUntil(() => RootModel.Videos.Count == 4 && RootModel.Playlists.Count == 2 && !RootModel.IsLoading);
+            Assert.Equal(new[] { "f2", "f3", "f1", "f4" }, RootModel.Videos.Select(v => v.Id));
         }
 
         [Fact]
         public void OfflineTheDownloadedFilmsAndTheirPlaylistStayAndTheNetworkActionsShowThePopup()
         {
-            SignInAlice();
-            foreach (var film in Root.Videos.Where(v => v.Id == "f1" || v.Id == "f2").ToList())
+            SignInAliceAtTheDataTimeCodes();
+            foreach (var film in RootModel.Videos.Where(v => v.Id == "f1" || v.Id == "f2").ToList())
             {
                 Ui(() => film.DownloadCommand.Execute(null));
             }
-            WaitUntil(() => Root.Videos.Count(v => v.DownloadState == DownloadState.Completed) == 2, 30);
+            WaitUntil(() => RootModel.Videos.Count(v => v.DownloadState == DownloadState.Completed) == 2, 30);
             try
             {
                 // Lost later: the lists stay, the actions that need the network show the popup.
                 Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "0");
-                WaitUntil(() => Root.IsOffline);
-                Assert.Equal(4, Root.Videos.Count);
-                var f3 = Root.Videos.Single(v => v.Id == "f3");
-                foreach (var action in new Action[] { () => Root.LoginCommand.Execute(null), () => f3.DownloadCommand.Execute(null), () => f3.PlayCommand.Execute(null) })
+                WaitUntil(() => RootModel.IsOffline);
+                Assert.Equal(4, RootModel.Videos.Count);
+                var f3 = RootModel.Videos.Single(v => v.Id == "f3");
+                foreach (var action in new Action[] { () => RootModel.LoginCommand.Execute(null), () => f3.DownloadCommand.Execute(null), () => f3.PlayCommand.Execute(null) })
                 {
                     Assert.Contains(PrintedBy(action), l => l.StartsWith("window opened: You are offline"));
                     Ui(() => IoC.Get<IPopupManager>().CloseLastDisplayedPopup());
                 }
-                Assert.DoesNotContain(PrintedBy(() => Root.UserInfoClickedCommand.Execute(null)), l => l.StartsWith("window opened") || l.StartsWith("popup opened"));
+                Assert.DoesNotContain(PrintedBy(() => RootModel.UserInfoClickedCommand.Execute(null)), l => l.StartsWith("window opened") || l.StartsWith("popup opened"));
 
                 // At start (the signed-in user loaded again without network): only the downloaded films, their playlist rebuilt.
                 Ui(() => Messenger.Default.Send(new AuthenticatedUserChangedMessage(true)));
-                WaitUntil(() => !Root.IsLoading && Root.Playlists.Count == 1);
-                Assert.Equal(new[] { "f2", "f1" }, Root.Videos.Select(v => v.Id));
-                Assert.Null(((BitmapImage)Ui(() => Root.Videos[1].Poster)).UriSource);
-                Ui(() => Root.CurrentPage = RootViewModel.NavigationPage.MyPlaylists);
-                WaitUntil(() => Page() is PlaylistsPage);
-                var weekend = Root.Playlists.Single();
+                WaitUntil(() => !RootModel.IsLoading && RootModel.Playlists.Count == 1);
+                Assert.Equal(new[] { "f2", "f1" }, RootModel.Videos.Select(v => v.Id));
+                Assert.Null(((BitmapImage)Ui(() => RootModel.Videos[1].Poster)).UriSource);
+                Ui(() => RootModel.CurrentPage = RootViewModel.NavigationPage.MyPlaylists);
+                WaitUntil(() => ShownPage is PlaylistsPage);
+                var weekend = RootModel.Playlists.Single();
                 Assert.Equal("Weekend 2 films", weekend.Name + " " + weekend.VideosCountText);
                 Assert.True(weekend.IsExpanded);
                 Assert.All(weekend.Videos, v => Assert.Equal(1, v.PlaylistId));
@@ -168,7 +164,7 @@ namespace Silverlight_renroto.Tests
             {
                 Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "1");
             }
-            WaitUntil(() => !Root.IsOffline && Root.Videos.Count == 4);
+            WaitUntil(() => !RootModel.IsOffline && RootModel.Videos.Count == 4);
             ClearDownloads();
         }
 
@@ -200,50 +196,21 @@ namespace Silverlight_renroto.Tests
         }
 
         /// <summary>Signs alice in with the data's time codes (f1 at 0, f2 at 1800 s, last played), whatever other tests played.</summary>
-        static void SignInAlice()
+        static void SignInAliceAtTheDataTimeCodes()
         {
             Ping("f1", 0);
             Ping("f2", 1800);
-            SignIn("alice@example.com", "alice123", () => Root.Videos.Count == 4 && Root.Playlists.Count == 2 && Root.LastPlayedVideo != null);
+            SignIn("alice@example.com", "alice123", () => RootModel.Videos.Count == 4 && RootModel.Playlists.Count == 2 && RootModel.LastPlayedVideo != null);
         }
 
         static void SignIn(string email, string password, Func<bool> loaded)
         {
             Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "1");
-            WaitUntil(() => !Root.IsOffline);
+            WaitUntil(() => !RootModel.IsOffline);
             ClearDownloads();
-            Ui(() => IoC.Get<IUserInfoManager>().Logout());
-            Assert.True(Ui(() => Root.Login(email, password)).Result);
-            WaitUntil(() => !Root.IsLoading && loaded());
-        }
-
-        static void ClearDownloads()
-        {
-            Ui(() =>
-            {
-                var records = IoC.Get<IRecordedVideosManager>();
-                foreach (var video in records.RecordedVideos)
-                {
-                    records.RemoveRecord(video);
-                }
-            });
-        }
-
-        static FrameworkElement Page()
-        {
-            return (FrameworkElement)((Frame)((FrameworkElement)Application.Current.RootVisual).FindName("frame")).Content;
-        }
-
-        static void EnterParentalCode(string code)
-        {
-            WaitUntil(() => VisualTreeHelper.GetOpenPopups().Any(p => p.Child is ParentalCodeWindow));
-            Ui(() =>
-            {
-                var box = (PasswordBox)VisualTreeHelper.GetOpenPopups().Select(p => p.Child).OfType<ParentalCodeWindow>().Single().FindName("ParentalPasswordBox");
-                box.Password = code;
-                box.Focus();
-            });
-            Launcher.Press(Key.Enter);
+            Ui(() => User.Logout());
+            Assert.True(Ui(() => RootModel.Login(email, password)).Result);
+            WaitUntil(() => !RootModel.IsLoading && loaded());
         }
 
         static void Ping(string id, int seconds)
@@ -255,20 +222,11 @@ namespace Silverlight_renroto.Tests
             }
         }
 
-        static int Pings()
+        List<string> PrintedBy(Action action)
         {
-            using (var web = new WebClient())
-            {
-                return web.DownloadString(Host + "debug/pings").Split(new[] { "\"user\"" }, StringSplitOptions.None).Length;
-            }
-        }
-
-        string[] PrintedBy(Action action)
-        {
-            int count;
-            lock (app.Printed) count = app.Printed.Count;
+            var mark = app.PrintedCount;
             Ui(action);
-            lock (app.Printed) return app.Printed.Skip(count).ToArray();
+            return app.PrintedSince(mark);
         }
     }
 }

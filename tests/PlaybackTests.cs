@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Media;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.SilverlightMediaFramework.Core.Media;
@@ -32,7 +28,6 @@ namespace Silverlight_renroto.Tests
     [Collection("App")]
     public class PlaybackTests
     {
-        const string Api = "http://127.0.0.1:8778";
         readonly AppFixture app;
 
         public PlaybackTests(AppFixture app)
@@ -40,18 +35,16 @@ namespace Silverlight_renroto.Tests
             this.app = app;
         }
 
-        static PlayerViewModel Vm => (PlayerViewModel)((FrameworkElement)((FrameworkElement)Application.Current.RootVisual).FindName("player")).DataContext;
-        static PlayerControl Player => Vm.Player;
-        static bool Shown => RootViewModel.Instance.IsShowPlayer;
-        static ChildWindow Top => VisualTreeHelper.GetOpenPopups().Select(p => p.Child).OfType<ChildWindow>().LastOrDefault();
+        static bool Shown => RootModel.IsShowPlayer;
+        static ChildWindow Top => OpenedPopup<ChildWindow>();
 
         [Fact]
         public void PlayAsksTheParentalCodeThenShowsThePlayer()
         {
             var f1 = Film("f1", downloaded: true);
             Play(f1.PlayCommand, "0000");
-            Assert.Equal(Visibility.Visible, Ui(() => ((UIElement)((ParentalCodeWindow)Top).FindName("wrongPasswordTextBlock")).Visibility));
-            Click("CancelButton");
+            Assert.Equal(Visibility.Visible, Ui(() => Find<UIElement>((ParentalCodeWindow)Top, "wrongPasswordTextBlock").Visibility));
+            Click(Top, "CancelButton");
             Assert.False(Ui(() => Top != null || Shown));
             Play(f1.PlayCommand);
             WaitUntil(() => Top == null && Shown);
@@ -63,13 +56,13 @@ namespace Silverlight_renroto.Tests
         public void ATimeCodeAsksWhetherToResumeAndOnlyAStartFromZeroPlaysThePrerollFirst(bool resume, int start)
         {
             var f1 = Film("f1", 30, true);
-            var mark = Mark();
+            var mark = app.PrintedCount;
             Play(f1.PlayCommand);
             Answer("Resume where you stopped?", resume);
-            WaitUntil(() => Player.PlayState == MediaPluginState.Playing);
-            Assert.Equal(start, Ui(() => Vm.StartPosition));
-            Assert.True(Ui(() => Player.PlaybackPosition.TotalSeconds) >= start);
-            var seen = Since(mark);
+            WaitUntil(() => PlayerModel.Player.PlayState == MediaPluginState.Playing);
+            Assert.Equal(start, Ui(() => PlayerModel.StartPosition));
+            Assert.True(Ui(() => PlayerModel.Player.PlaybackPosition.TotalSeconds) >= start);
+            var seen = app.PrintedSince(mark);
             var preroll = seen.IndexOf("media: played stream");
             Assert.Equal(resume, preroll < 0);
             Assert.True(preroll < seen.IndexOf("player: play"));
@@ -88,8 +81,8 @@ namespace Silverlight_renroto.Tests
         {
             Play(Film("f3").PlayCommand);
             Answer("Your rental period starts now");
-            WaitUntil(() => Shown && Vm.MediaPlaylist != null);
-            Assert.StartsWith("drm-f3-", Ui(() => ((RenrotoPlaylistItem)Vm.MediaPlaylist[0]).LicenseAcquirer.ChallengeCustomData));
+            WaitUntil(() => Shown && PlayerModel.MediaPlaylist != null);
+            Assert.StartsWith("drm-f3-", Ui(() => ((RenrotoPlaylistItem)PlayerModel.MediaPlaylist[0]).LicenseAcquirer.ChallengeCustomData));
             Answer("Licence error");
             WaitUntil(() => !Shown);
         }
@@ -107,7 +100,7 @@ namespace Silverlight_renroto.Tests
         public void AMediaFailureWithoutDrmCodeShowsThePlaybackError()
         {
             Film("f1");
-            Ui(() => Player.Playlist = new ObservableCollection<PlaylistItem> { new PlaylistItem { MediaSource = new Uri("missing.mp4", UriKind.Relative) } });
+            Ui(() => PlayerModel.Player.Playlist = new ObservableCollection<PlaylistItem> { new PlaylistItem { MediaSource = new Uri("missing.mp4", UriKind.Relative) } });
             Answer("Playback error");
         }
 
@@ -115,40 +108,40 @@ namespace Silverlight_renroto.Tests
         public void ADownloadedFilmPlaysFromItsFileIsMarkedPlayedAndItsActionsArePinged()
         {
             var types = new[] { "FirstSecond", "Pause", "Resume", "Seek", "ClosePlayer" };
-            var before = types.Select(t => Pings(t)).ToArray();
+            var before = types.Select(t => Pings(t, "f1")).ToArray();
             PlayF1();
-            Assert.EndsWith("f1.mp4", Ui(() => ((FileStream)Player.CurrentPlaylistItem.StreamSource).Name));
-            Assert.True(Ui(() => IoC.Get<IUserInfoManager>().HasPlayedVideo("f1")));
+            Assert.EndsWith("f1.mp4", Ui(() => ((FileStream)PlayerModel.Player.CurrentPlaylistItem.StreamSource).Name));
+            Assert.True(Ui(() => User.HasPlayedVideo("f1")));
             foreach (var key in new[] { Key.Space, Key.Space, Key.Right })
             {
                 Launcher.Press(key);
             }
-            Ui(() => Vm.ExitCommand.Execute(null));
-            WaitUntil(() => types.Select(t => Pings(t)).Zip(before, (now, then) => now > then).All(b => b));
+            Ui(() => PlayerModel.ExitCommand.Execute(null));
+            WaitUntil(() => types.Select(t => Pings(t, "f1")).Zip(before, (now, then) => now > then).All(b => b));
         }
 
         [Fact]
         public void SubtitlesAndAudioLanguagesBecomeTheChoiceWithTheDefaultShownAndAnotherLoadedOnChoice()
         {
-            var mark = Mark();
+            var mark = app.PrintedCount;
             var player = PlayF1();
             Assert.Equal("English,Français|en|Français,English|True", Ui(() => $"{Names(player.CaptionTracks)}|{player.SelectedCaptionTrack.Key}|{Names(player.AudioTracks)}|{player.HasLanguageChoice}"));
-            WaitUntil(() => Since(mark).Contains("captions: Are we there yet?"));
+            WaitUntil(() => app.PrintedSince(mark).Contains("captions: Are we there yet?"));
             Ui(() => player.SelectedCaptionTrack = player.CaptionTracks[1]);
             WaitUntil(() => player.Captions.Count == 3);
             Ui(() => player.SeekToPosition(1.5));
-            Assert.Contains("captions: On arrive bientôt ?", Since(mark));
+            Assert.Contains("captions: On arrive bientôt ?", app.PrintedSince(mark));
         }
 
         [Fact]
         public void AnAdaptiveStreamGivesTheQualityChoiceItsLabelAndItsTextTrack()
         {
-            var mark = Mark();
-            var player = Ui(() => new PlayerControl { Playlist = new ObservableCollection<PlaylistItem> { new RenrotoPlaylistItem { DeliveryMethod = DeliveryMethods.AdaptiveStreaming, MediaSource = new Uri(Api + "/files/media/mountain.ism/manifest") } } });
+            var mark = app.PrintedCount;
+            var player = Ui(() => new PlayerControl { Playlist = new ObservableCollection<PlaylistItem> { new RenrotoPlaylistItem { DeliveryMethod = DeliveryMethods.AdaptiveStreaming, MediaSource = new Uri(Host + "files/media/mountain.ism/manifest") } } });
             WaitUntil(() => player.PlayState == MediaPluginState.Playing);
             Assert.Equal("Auto,3000 kbps,1000 kbps|HD|textstream_de", Ui(() => string.Join(",", player.AvailableVideoQualities.Select(q => q.DisplayName)) + "|" + player.VideoQualityLabel + "|" + player.CaptionTracks.Single().DisplayName));
             Ui(() => player.SelectedCaptionTrack = player.CaptionTracks[0]);
-            WaitUntil(() => Since(mark).Contains("player: streams video, audio_de, textstream_de"));
+            WaitUntil(() => app.PrintedSince(mark).Contains("player: streams video, audio_de, textstream_de"));
             Ui(() => player.SelectedVideoQuality = player.AvailableVideoQualities[2]);
             Assert.False(Ui(() => player.IsHd));
             Ui(() => player.Playlist = null);
@@ -189,17 +182,17 @@ namespace Silverlight_renroto.Tests
         public void AtTheEndThePlaylistGoesOnAndASingleFilmOffersTheSuggestions()
         {
             Download(Film("f2"));
-            var weekend = Ui(() => RootViewModel.Instance.Playlists.First(p => p.Id == 1));
-            Ui(() => { weekend.Videos[0].PlaybackTimeCode = 0; IoC.Get<IUserInfoManager>().AddContentToPlayedVideos("f2"); });
+            var weekend = Ui(() => RootModel.Playlists.First(p => p.Id == 1));
+            Ui(() => { weekend.Videos[0].PlaybackTimeCode = 0; User.AddContentToPlayedVideos("f2"); });
             Play(weekend.PlayCommand);
-            WaitUntil(() => Vm.CurrentVideo?.Id == "f2" && Vm.HasNextPlaylistItem && Player.PlayState == MediaPluginState.Playing);
-            Ui(() => Player.EndMedia());
-            WaitUntil(() => Vm.CurrentVideo.Id == "f1" && !Vm.HasNextPlaylistItem && Player.PlayState == MediaPluginState.Playing);
-            Ui(() => Player.EndMedia());
-            Assert.False(Ui(() => Vm.ShowSuggestions));
+            WaitUntil(() => PlayerModel.CurrentVideo?.Id == "f2" && PlayerModel.HasNextPlaylistItem && PlayerModel.Player.PlayState == MediaPluginState.Playing);
+            Ui(() => PlayerModel.Player.EndMedia());
+            WaitUntil(() => PlayerModel.CurrentVideo.Id == "f1" && !PlayerModel.HasNextPlaylistItem && PlayerModel.Player.PlayState == MediaPluginState.Playing);
+            Ui(() => PlayerModel.Player.EndMedia());
+            Assert.False(Ui(() => PlayerModel.ShowSuggestions));
             PlayF1();
-            Ui(() => Player.EndMedia());
-            Assert.Equal("True f2,f3,f4", Ui(() => Vm.ShowSuggestions + " " + string.Join(",", Vm.EndVideoSuggestions.Select(s => s.Id))));
+            Ui(() => PlayerModel.Player.EndMedia());
+            Assert.Equal("True f2,f3,f4", Ui(() => PlayerModel.ShowSuggestions + " " + string.Join(",", PlayerModel.EndVideoSuggestions.Select(s => s.Id))));
         }
 
         [Theory]
@@ -215,9 +208,9 @@ namespace Silverlight_renroto.Tests
                 if (byMessage)
                     IoC.Get<IMessenger>().Send(new ClosePlayerMessage());
                 else
-                    Vm.ExitCommand.Execute(null);
+                    PlayerModel.ExitCommand.Execute(null);
             });
-            Assert.Equal(timecode, Ui(() => Shown ? -1 : RootViewModel.Instance.Videos.First(v => v.Id == "f1").PlaybackTimeCode));
+            Assert.Equal(timecode, Ui(() => Shown ? -1 : RootModel.Videos.First(v => v.Id == "f1").PlaybackTimeCode));
         }
 
         [Theory]
@@ -244,11 +237,9 @@ namespace Silverlight_renroto.Tests
                 IoC.Get<IMessenger>().Send(new ClosePlayerMessage());
                 while (Top != null)
                     Top.Close();
-                if (IoC.Get<IUserInfoManager>().UserInfos?.Email != "alice@example.com")
-                    IoC.Get<IUserInfoManager>().Authenticate("alice@example.com", "alice123");
             });
-            WaitUntil(() => RootViewModel.Instance.Videos.Count == 4 && RootViewModel.Instance.Playlists.Count == 2, 20);
-            var film = Ui(() => RootViewModel.Instance.Videos.First(v => v.Id == id));
+            SignInAlice();
+            var film = Ui(() => RootModel.Videos.First(v => v.Id == id));
             Ui(() => film.PlaybackTimeCode = timecode);
             if (downloaded)
                 Download(film);
@@ -264,38 +255,21 @@ namespace Silverlight_renroto.Tests
         static PlayerControl PlayF1()
         {
             Play(Film("f1", downloaded: true).PlayCommand);
-            WaitUntil(() => Player.PlayState == MediaPluginState.Playing);
-            return Ui(() => Player);
+            WaitUntil(() => PlayerModel.Player.PlayState == MediaPluginState.Playing);
+            return Ui(() => PlayerModel.Player);
         }
 
         static void Play(RelayCommand play, string code = "1234")
         {
             Ui(() => play.Execute(null));
-            WaitUntil(() => Top is ParentalCodeWindow);
-            Ui(() => ((PasswordBox)Top.FindName("ParentalPasswordBox")).Password = code);
-            Launcher.Press(Key.Enter);
+            EnterParentalCode(code);
         }
 
         static void Answer(string title, bool ok = true)
         {
-            WaitUntil(() => Top is MessageWindow && (string)Top.Title == title);
-            Click(ok ? "OKButton" : "CancelButton");
+            Click(WaitForMessage(title), ok ? "OKButton" : "CancelButton");
         }
-
-        static void Click(string button) => Ui(() => typeof(ButtonBase).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Top.FindName(button), null));
 
         static string Names(IEnumerable<TrackDescriptor> tracks) => string.Join(",", tracks.Select(t => t.DisplayName));
-
-        static int Pings(string type) => new WebClient().DownloadString(Api + "/debug/pings").Split(new[] { $"\"type\":\"{type}\",\"videoId\":\"f1\"" }, StringSplitOptions.None).Length;
-
-        int Mark()
-        {
-            lock (app.Printed) return app.Printed.Count;
-        }
-
-        List<string> Since(int mark)
-        {
-            lock (app.Printed) return app.Printed.Skip(mark).ToList();
-        }
     }
 }

@@ -1,17 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using GalaSoft.MvvmLight.Messaging;
-using NExtensions.InversionOfControl;
-using NExtensions.Navigation;
+using NExtensions;
 using Silverlight_renroto.Core.Messaging;
 using Silverlight_renroto.Core.Services;
 using Silverlight_renroto.UserControls;
@@ -32,18 +28,15 @@ namespace Silverlight_renroto.Tests
             this.app = app;
         }
 
-        static RootViewModel Root => RootViewModel.Instance;
-        static IUserInfoManager Users => IoC.Get<IUserInfoManager>();
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void SignedOutTheUserInfoButtonOrThePlaceholderActionOpensTheLoginWindow(bool userInfoButton)
         {
             SignOut();
-            Ui(() => (userInfoButton ? Root.UserInfoClickedCommand : Root.PlaceHolderRetryCommand).Execute(null));
-            var window = Open<LoginChildWindow>();
-            Assert.Same(Root, Ui(() => window.DataContext));
+            Ui(() => (userInfoButton ? RootModel.UserInfoClickedCommand : RootModel.PlaceHolderRetryCommand).Execute(null));
+            var window = WaitForPopup<LoginChildWindow>();
+            Assert.Same(RootModel, Ui(() => window.DataContext));
             Ui(() => window.Close());
         }
 
@@ -62,12 +55,12 @@ namespace Silverlight_renroto.Tests
             }
             else
             {
-                Click(Find<Button>(window, "LoginButton"));
+                Click(window, "LoginButton");
             }
-            WaitUntil(() => !IsOpen(window) && !Root.IsLoading && Root.Videos.Count == 4);
-            Assert.Equal(UserAuthenticatedStates.AuthenticatedState, Ui(() => Root.UserAuthenticated));
-            Assert.Equal("Alice Martin", Ui(() => Root.AccountName));
-            Assert.Equal("/Movies/MoviesPage", Ui(() => IoC.Get<CustomNavigationService>().CurrentUri.ToString()));
+            WaitUntil(() => !IsOpen(window) && !RootModel.IsLoading && RootModel.Videos.Count == 4);
+            Assert.Equal(UserAuthenticatedStates.AuthenticatedState, Ui(() => RootModel.UserAuthenticated));
+            Assert.Equal("Alice Martin", Ui(() => RootModel.AccountName));
+            Assert.Equal("/Movies/MoviesPage", PageUri);
         }
 
         [Theory]
@@ -81,10 +74,10 @@ namespace Silverlight_renroto.Tests
             Type(window, email, password);
             var error = Find<TextBlock>(window, "ErrorMessage");
             Assert.Equal(0, Ui(() => error.Opacity));
-            Click(Find<Button>(window, "LoginButton"));
+            Click(window, "LoginButton");
             WaitUntil(() => error.Opacity == 1 && Find<Button>(window, "LoginButton").IsEnabled);
             Assert.True(Ui(() => IsOpen(window)));
-            Assert.Equal(UserAuthenticatedStates.NotAuthenticatedState, Ui(() => Root.UserAuthenticated));
+            Assert.Equal(UserAuthenticatedStates.NotAuthenticatedState, Ui(() => RootModel.UserAuthenticated));
             Ui(() => window.Close());
         }
 
@@ -120,8 +113,8 @@ namespace Silverlight_renroto.Tests
         {
             SignOut();
             var window = OpenLogin();
-            var link = Ui(() => Descendants(window).OfType<TextBlock>().Single(t => t.Text == "Mot de passe oublié ?"));
-            AssertOpens("/my/password", () => Launcher.Click(link, new Point(5, 5)));
+            var link = Ui(() => window.Descendants<TextBlock>().Single(t => t.Text == "Mot de passe oublié ?"));
+            AssertOpens("my/password", () => Launcher.Click(link, new Point(5, 5)));
             Ui(() => window.Close());
         }
 
@@ -130,11 +123,11 @@ namespace Silverlight_renroto.Tests
         {
             SignIn("alice@example.com", "alice123");
             var menu = OpenMenu();
-            AssertOpens("/my/profile", () => Click(MenuButton(menu, "Mon compte")));
+            AssertOpens("my/profile", () => Click(menu, "Mon compte"));
             Launcher.Click(Ui(() => Application.Current.RootVisual), new Point(5000, 5000));
             WaitUntil(() => !IsOpen(menu));
-            Click(MenuButton(OpenMenu(), "Paramètres"));
-            var settings = Open<SettingsUserControl>();
+            Click(OpenMenu(), "Paramètres");
+            var settings = WaitForPopup<SettingsUserControl>();
             Ui(() => VisualTreeHelper.GetOpenPopups().First(p => p.Child == settings).IsOpen = false);
         }
 
@@ -142,26 +135,26 @@ namespace Silverlight_renroto.Tests
         public void LogOutFromTheMenuClearsTheListsAndShowsTheNotSignedInPlaceholder()
         {
             SignIn("alice@example.com", "alice123");
-            WaitUntil(() => Root.Playlists.Count > 0);
+            WaitUntil(() => RootModel.Playlists.Count > 0);
             var menu = OpenMenu();
-            Click(MenuButton(menu, "Déconnexion"));
-            WaitUntil(() => Root.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState && !Root.IsLoading);
+            Click(menu, "Déconnexion");
+            WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState && !RootModel.IsLoading);
             Assert.False(Ui(() => IsOpen(menu)));
-            Assert.Empty(Ui(() => Root.Videos));
-            Assert.Empty(Ui(() => Root.Playlists));
-            Assert.Equal(NotSignedIn, Ui(() => Root.PlaceHolderMessageTitle));
-            Assert.Equal("/PlaceHolder/PlaceHolderPage", Ui(() => IoC.Get<CustomNavigationService>().CurrentUri.ToString()));
-            Assert.Null(Ui(() => Users.AuthenticationToken));
+            Assert.Empty(Ui(() => RootModel.Videos));
+            Assert.Empty(Ui(() => RootModel.Playlists));
+            Assert.Equal(NotSignedIn, Ui(() => RootModel.PlaceHolderMessageTitle));
+            Assert.Equal("/PlaceHolder/PlaceHolderPage", PageUri);
+            Assert.Null(Ui(() => User.AuthenticationToken));
         }
 
         [Fact]
         public async Task AStoredSignInSurvivesARestart()
         {
             SignIn("bob@example.com", "bob123");
-            var restarted = Ui(() => (IUserInfoManager)Activator.CreateInstance(Users.GetType()));
+            var restarted = Ui(() => (IUserInfoManager)Activator.CreateInstance(User.GetType()));
             await Ui(() => restarted.Initialize());
             Assert.True(restarted.IsUserAuthenticated && restarted.IsAuthenticationValid);
-            Assert.Equal(Users.AuthenticationToken, restarted.AuthenticationToken);
+            Assert.Equal(User.AuthenticationToken, restarted.AuthenticationToken);
             Assert.Equal("Bob Stone", restarted.Username);
         }
 
@@ -169,31 +162,31 @@ namespace Silverlight_renroto.Tests
         public void ATokenTheApiRefusesGivesTheExpiredStateAndTheUserInfoButtonSignsInAgain()
         {
             SignIn("alice@example.com", "alice123");
-            Ui(() => Users.AuthenticationToken = "revoked");
+            Ui(() => User.AuthenticationToken = "revoked");
             Ui(() => Messenger.Default.Send(new AuthenticatedUserChangedMessage(true)));
-            WaitUntil(() => Root.UserAuthenticated == UserAuthenticatedStates.AuthenticatedButExpiredState && !Root.IsLoading);
-            Assert.False(Ui(() => Users.IsAuthenticationValid));
-            Ui(() => Root.UserInfoClickedCommand.Execute(null));
-            var window = Open<LoginChildWindow>();
+            WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.AuthenticatedButExpiredState && !RootModel.IsLoading);
+            Assert.False(Ui(() => User.IsAuthenticationValid));
+            Ui(() => RootModel.UserInfoClickedCommand.Execute(null));
+            var window = WaitForPopup<LoginChildWindow>();
             Type(window, "alice@example.com", "alice123");
-            Click(Find<Button>(window, "LoginButton"));
-            WaitUntil(() => !IsOpen(window) && !Root.IsLoading && Root.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState);
+            Click(window, "LoginButton");
+            WaitUntil(() => !IsOpen(window) && !RootModel.IsLoading && RootModel.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState);
         }
 
         [Fact]
         public void TheDeviceLimitMessageComesBackWithItsLinkUntilAFilmsRefreshSucceeds()
         {
             SignIn("carol@example.com", "carol123", UserAuthenticatedStates.AuthenticatedButExpiredState);
-            var message = Open<MessageWindow>();
+            var message = WaitForPopup<MessageWindow>();
             Assert.StartsWith("You have reached the maximum number of devices", Ui(() => (string)message.Title));
-            AssertOpens("/my/devices", () => Click(Find<Button>(message, "OKButton")));
-            WaitUntil(() => OpenChildren().OfType<MessageWindow>().Any(m => m != message && (string)m.Title == (string)message.Title));
+            AssertOpens("my/devices", () => Click(message, "OKButton"));
+            WaitUntil(() => OpenPopups().OfType<MessageWindow>().Any(m => m != message && (string)m.Title == (string)message.Title));
             SetDeviceLimit(2);
             try
             {
                 Ui(() => Messenger.Default.Send(new UpdateListMessage()));
-                WaitUntil(() => Root.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState && !Root.IsLoading && !OpenChildren().OfType<MessageWindow>().Any());
-                Assert.Single(Ui(() => Root.Videos));
+                WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState && !RootModel.IsLoading && !OpenPopups().OfType<MessageWindow>().Any());
+                Assert.Single(Ui(() => RootModel.Videos));
             }
             finally
             {
@@ -208,43 +201,42 @@ namespace Silverlight_renroto.Tests
             Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "0");
             try
             {
-                WaitUntil(() => Root.IsOffline);
-                var open = Ui(() => OpenChildren().Count);
-                Ui(() => Root.UserInfoClickedCommand.Execute(null));
-                Assert.Equal(open, Ui(() => OpenChildren().Count));
-                Ui(() => Root.LoginCommand.Execute(null));
-                var popup = Open<MessageWindow>();
+                WaitUntil(() => RootModel.IsOffline);
+                var open = Ui(() => OpenPopups().Count);
+                Ui(() => RootModel.UserInfoClickedCommand.Execute(null));
+                Assert.Equal(open, Ui(() => OpenPopups().Count));
+                Ui(() => RootModel.LoginCommand.Execute(null));
+                var popup = WaitForPopup<MessageWindow>();
                 Assert.Equal("You are offline", Ui(() => (string)popup.Title));
-                Assert.Empty(Ui(() => OpenChildren().OfType<LoginChildWindow>()));
-                Click(Find<Button>(popup, "OKButton"));
+                Assert.Empty(Ui(() => OpenPopups().OfType<LoginChildWindow>()));
+                Click(popup, "OKButton");
             }
             finally
             {
                 Environment.SetEnvironmentVariable("NEXTENSIONS_INTERNET", "1");
             }
-            WaitUntil(() => !Root.IsOffline);
+            WaitUntil(() => !RootModel.IsOffline);
         }
 
         void AssertOpens(string path, Action act)
         {
-            Func<int> count = () => { lock (app.Printed) return app.Printed.Count(l => l == "browser: http://127.0.0.1:8778" + path); };
-            var before = count();
+            var mark = app.PrintedCount;
             act();
-            WaitUntil(() => count() > before);
-            Assert.Equal(before + 1, count());
+            WaitUntil(() => app.PrintedSince(mark).Contains("browser: " + Host + path));
+            Assert.Single(app.PrintedSince(mark), "browser: " + Host + path);
         }
 
         static void SignOut()
         {
             Ui(() =>
             {
-                OpenChildren().OfType<ChildWindow>().ToList().ForEach(w => w.Close());
-                if (Users.AuthenticationToken != null)
+                OpenPopups().OfType<ChildWindow>().ToList().ForEach(w => w.Close());
+                if (User.AuthenticationToken != null)
                 {
-                    Users.Logout();
+                    User.Logout();
                 }
             });
-            WaitUntil(() => Root.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState && !Root.IsLoading);
+            WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState && !RootModel.IsLoading);
         }
 
         static void SignIn(string email, string password, UserAuthenticatedStates state = UserAuthenticatedStates.AuthenticatedState)
@@ -252,20 +244,20 @@ namespace Silverlight_renroto.Tests
             SignOut();
             var window = OpenLogin();
             Type(window, email, password);
-            Click(Find<Button>(window, "LoginButton"));
-            WaitUntil(() => !IsOpen(window) && !Root.IsLoading && Root.UserAuthenticated == state);
+            Click(window, "LoginButton");
+            WaitUntil(() => !IsOpen(window) && !RootModel.IsLoading && RootModel.UserAuthenticated == state);
         }
 
         static LoginChildWindow OpenLogin()
         {
-            Ui(() => Root.LoginCommand.Execute(null));
-            return Open<LoginChildWindow>();
+            Ui(() => RootModel.LoginCommand.Execute(null));
+            return WaitForPopup<LoginChildWindow>();
         }
 
         static MenuUserControl OpenMenu()
         {
-            Ui(() => Root.UserInfoClickedCommand.Execute(null));
-            return Open<MenuUserControl>();
+            Ui(() => RootModel.UserInfoClickedCommand.Execute(null));
+            return WaitForPopup<MenuUserControl>();
         }
 
         static void Type(FrameworkElement window, string email, string password)
@@ -277,35 +269,13 @@ namespace Silverlight_renroto.Tests
             });
         }
 
-        static T Open<T>() where T : UIElement
-        {
-            WaitUntil(() => OpenChildren().OfType<T>().Any());
-            return Ui(() => OpenChildren().OfType<T>().Last());
-        }
-
-        static List<UIElement> OpenChildren() => VisualTreeHelper.GetOpenPopups().Select(p => p.Child).ToList();
-
-        static bool IsOpen(UIElement element) => OpenChildren().Contains(element);
-
-        static T Find<T>(FrameworkElement root, string name) => Ui(() => (T)root.FindName(name));
-
-        static Button MenuButton(MenuUserControl menu, string text) => Ui(() => Descendants(menu).OfType<Button>().Single(b => (string)b.Content == text));
-
-        static IEnumerable<DependencyObject> Descendants(DependencyObject element)
-        {
-            return Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(element)).Select(i => VisualTreeHelper.GetChild(element, i)).SelectMany(c => new[] { c }.Concat(Descendants(c)));
-        }
-
-        static void Click(ButtonBase button)
-        {
-            Ui(() => typeof(ButtonBase).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, null));
-        }
+        static bool IsOpen(UIElement element) => OpenPopups().Contains(element);
 
         static void SetDeviceLimit(int limit)
         {
             using (var web = new WebClient())
             {
-                web.UploadString("http://127.0.0.1:8778/debug/devices?email=carol@example.com&limit=" + limit, "");
+                web.UploadString(Host + "debug/devices?email=carol@example.com&limit=" + limit, "");
             }
         }
     }

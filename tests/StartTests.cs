@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
+using NExtensions.InversionOfControl;
 using Silverlight_renroto.ViewModels;
 using Xunit;
 using static Silverlight_renroto.Tests.AppFixture;
@@ -22,17 +23,17 @@ namespace Silverlight_renroto.Tests
         {
             Assert.Equal("No internet connection", app.FirstStartMessage);
             Assert.True(app.WasPrinted("navigate: /PlaceHolder/PlaceHolderPage"));
-            Assert.NotNull(Ui(() => IoCGet<Core.Services.IConfigurationManager>().ApiConfiguration));
+            Assert.NotNull(Ui(() => IoC.Get<Core.Services.IConfigurationManager>().ApiConfiguration));
         }
 
         [Fact]
         public void StartReachesTheNotSignedInPlaceholder()
         {
-            Ui(() => IoCGet<Core.Services.IUserInfoManager>().Logout().Wait(0));
-            WaitUntil(() => RootViewModel.Instance.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState);
-            Assert.Equal(PlaceHolderStates.MessageState, Ui(() => RootViewModel.Instance.PlaceHolderState));
-            Assert.Equal("You are not signed in", Ui(() => RootViewModel.Instance.PlaceHolderMessageTitle));
-            Assert.Same(RootViewModel.Instance.LoginCommand, Ui(() => RootViewModel.Instance.PlaceHolderRetryCommand));
+            Ui(() => User.Logout().Wait(0));
+            WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState);
+            Assert.Equal(PlaceHolderStates.MessageState, Ui(() => RootModel.PlaceHolderState));
+            Assert.Equal("You are not signed in", Ui(() => RootModel.PlaceHolderMessageTitle));
+            Assert.Same(RootModel.LoginCommand, Ui(() => RootModel.PlaceHolderRetryCommand));
         }
 
         [Fact]
@@ -43,7 +44,5 @@ namespace Silverlight_renroto.Tests
             Assert.Contains("main window closed", launch.StandardOutput.ReadToEnd());
             WaitUntil(() => app.WasPrinted("bring to front"));
         }
-
-        static T IoCGet<T>() => NExtensions.InversionOfControl.IoC.Get<T>();
     }
 }

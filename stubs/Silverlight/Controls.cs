@@ -463,7 +463,7 @@ namespace System.Windows.Controls
             if (popup == null)
             {
                 popup = new Popup { IsChildWindow = true, Child = this, IsOpen = true };
-                Launcher.Print("window opened: " + Title + " -- " + TreeText());
+                Launcher.Print("window opened: " + (Title ?? GetType().Name) + " -- " + TreeText());
                 Focus();
             }
         }
@@ -481,7 +481,7 @@ namespace System.Windows.Controls
             }
             popup.IsOpen = false;
             popup = null;
-            Launcher.Print("window closed: " + Title);
+            Launcher.Print("window closed: " + (Title ?? GetType().Name));
             Closed?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -503,6 +503,12 @@ namespace System.Windows.Controls.Primitives
             {
                 Command.Execute(CommandParameter);
             }
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            e.Handled = true;
+            OnClick();
         }
     }
 
