@@ -182,7 +182,7 @@ namespace Silverlight_renroto.Tests
             try
             {
                 var folderBrowser = OpenFolderBrowser(out var settingsText);
-                Assert.Contains("Version " + Ui(() => IoC.Get<ISettingsManager>().Version) + " | Dossier des téléchargements | " + original, settingsText);
+                Assert.Contains("Version " + Ui(() => IoC.Get<ISettingsManager>().Version) + " | Download folder | " + original, settingsText);
                 Ui(() => Find<FolderBrowserControl>(folderBrowser, "folderBrowser").SelectFolder(other));
                 Assert.Null(OpenedPopup<FolderBrowserChildWindow>());
                 Assert.Equal(other, Folder);
@@ -205,7 +205,7 @@ namespace Silverlight_renroto.Tests
             Assert.Null(OpenedPopup<FolderBrowserChildWindow>());
 
             Ui(() => RootModel.UserInfoClickedCommand.Execute(null));
-            Click(OpenedPopup<MenuUserControl>(), "Paramètres");
+            Click(OpenedPopup<MenuUserControl>(), "Settings");
             Assert.NotNull(OpenedPopup<SettingsUserControl>());
             Launcher.Click(Ui(() => Application.Current.RootVisual), new Point(5, 500));
             Assert.Null(OpenedPopup<SettingsUserControl>());
@@ -215,9 +215,9 @@ namespace Silverlight_renroto.Tests
         {
             int start = app.PrintedCount;
             Ui(() => RootModel.UserInfoClickedCommand.Execute(null));
-            Click(OpenedPopup<MenuUserControl>(), "Paramètres");
+            Click(OpenedPopup<MenuUserControl>(), "Settings");
             settingsText = app.PrintedSince(start).Last(l => l.StartsWith("popup opened: "));
-            Click(OpenedPopup<SettingsUserControl>(), "Changer de dossier");
+            Click(OpenedPopup<SettingsUserControl>(), "Change folder");
             return OpenedPopup<FolderBrowserChildWindow>();
         }
 

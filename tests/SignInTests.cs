@@ -113,7 +113,7 @@ namespace Silverlight_renroto.Tests
         {
             SignOut();
             var window = OpenLogin();
-            var link = Ui(() => window.Descendants<TextBlock>().Single(t => t.Text == "Mot de passe oublié ?"));
+            var link = Ui(() => window.Descendants<TextBlock>().Single(t => t.Text == "Forgot your password?"));
             AssertOpens("my/password", () => Launcher.Click(link, new Point(5, 5)));
             Ui(() => window.Close());
         }
@@ -123,10 +123,10 @@ namespace Silverlight_renroto.Tests
         {
             SignIn("alice@example.com", "alice123");
             var menu = OpenMenu();
-            AssertOpens("my/profile", () => Click(menu, "Mon compte"));
+            AssertOpens("my/profile", () => Click(menu, "My account"));
             Launcher.Click(Ui(() => Application.Current.RootVisual), new Point(5000, 5000));
             WaitUntil(() => !IsOpen(menu));
-            Click(OpenMenu(), "Paramètres");
+            Click(OpenMenu(), "Settings");
             var settings = WaitForPopup<SettingsUserControl>();
             Ui(() => VisualTreeHelper.GetOpenPopups().First(p => p.Child == settings).IsOpen = false);
         }
@@ -137,7 +137,7 @@ namespace Silverlight_renroto.Tests
             SignIn("alice@example.com", "alice123");
             WaitUntil(() => RootModel.Playlists.Count > 0);
             var menu = OpenMenu();
-            Click(menu, "Déconnexion");
+            Click(menu, "Log out");
             WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState && !RootModel.IsLoading);
             Assert.False(Ui(() => IsOpen(menu)));
             Assert.Empty(Ui(() => RootModel.Videos));
