@@ -38,6 +38,9 @@ namespace Silverlight_renroto.Tests
         {
             var home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             foreach (var dir in Directory.GetDirectories(home)) Directory.Delete(dir, true);
+            // The tests' own requests to the API (read on the UI thread) share the process, and so
+            // its two connections to a host, with the program's: they must not wait for each other.
+            ServicePointManager.DefaultConnectionLimit = 16;
             Launcher.Printed += line => { lock (Printed) Printed.Add(line); };
             Launcher.Start(typeof(App).Assembly);
             // A first start with the API unreachable ends on the configuration error; its retry,

@@ -69,7 +69,7 @@ namespace Silverlight_renroto.Tests
             }
             WaitUntil(() => RootModel.IsShowPlayer && PlayerModel.CurrentVideo?.Id == "f2");
             Assert.Equal(1800, Ui(() => PlayerModel.StartPosition));
-            Assert.Equal(asksToResume ? 2 : 1, app.PrintedSince(count).Count(l => l.StartsWith("window opened:")));
+            Assert.Equal(asksToResume, app.PrintedSince(count).Any(l => l.StartsWith("window opened: " + TextResources.Instance["continue_playback_warning_title"])));
             ClosePlayer();
         }
 

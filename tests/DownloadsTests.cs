@@ -84,7 +84,7 @@ namespace Silverlight_renroto.Tests
             Assert.Equal("en", record.SingleDefaultSubtitle);
             Assert.Equal("Weekend", record.OfflinePlaylistDatas.Single().Name);
             Assert.True(recordsChanged >= 1);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(DataFile()), "files/media/sample.mp4")), File.ReadAllBytes(Path.Combine(Folder, "f1.mp4")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(DataFile()), "files/media/sample.ismv")), File.ReadAllBytes(Path.Combine(Folder, "f1.mp4")));
             Assert.All(new[] { "f1_thumbnail", "f1_en.smi", "f1_fr.xml" }, f => Assert.True(File.Exists(Path.Combine(Folder, f))));
             Assert.Null(Ui(() => ((BitmapImage)film.Poster).UriSource));
             WaitUntil(() => Pings("Download", "f1") == pings + 1);

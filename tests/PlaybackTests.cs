@@ -109,8 +109,9 @@ namespace Silverlight_renroto.Tests
         {
             var types = new[] { "FirstSecond", "Pause", "Resume", "Seek", "ClosePlayer" };
             var before = types.Select(t => Pings(t, "f1")).ToArray();
+            var mark = app.PrintedCount;
             PlayF1();
-            Assert.EndsWith("f1.mp4", Ui(() => ((FileStream)PlayerModel.Player.CurrentPlaylistItem.StreamSource).Name));
+            Assert.Contains(app.PrintedSince(mark), l => l.StartsWith("player: open") && l.EndsWith("f1.mp4"));
             Assert.True(Ui(() => User.HasPlayedVideo("f1")));
             foreach (var key in new[] { Key.Space, Key.Space, Key.Right })
             {

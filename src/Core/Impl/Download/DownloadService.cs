@@ -49,10 +49,14 @@ namespace Silverlight_renroto.Core.Impl.Download
                 foreach (var s in Version?.Subtitles?.Where(s => s.Url != null) ?? new VideoSubtitle[0])
                     files.Add((Video.Id + "_" + s.Lang, s.Url, SubtitlePath(s)));
                 if (Version != null)
-                    files.Add((Video.Id, Version.StreamingUri, MoviePath));
+                    files.Add((Video.Id, MediaUri(Version.StreamingUri), MoviePath));
                 return files;
             }
         }
+
+        // A Smooth Streaming address (name.ism/manifest) is downloaded as the stream's media file, name.ismv.
+        static Uri MediaUri(Uri streaming) => streaming.AbsolutePath.EndsWith(".ism/manifest", StringComparison.OrdinalIgnoreCase)
+            ? new Uri(streaming, "../" + Path.GetFileName(Path.GetDirectoryName(streaming.AbsolutePath)) + "v") : streaming;
 
         static string Extension(Uri uri, string fallback)
         {
@@ -204,6 +208,7 @@ namespace Silverlight_renroto.Core.Impl.Download
             }
             catch (WebException e) when (length > 0 && (e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
             {
+                e.Response.Close();
                 return; // already complete
             }
             using (response)
