@@ -44,15 +44,19 @@ namespace Silverlight_renroto.Tests
             Launcher.Printed += line => { lock (Printed) Printed.Add(line); };
             Launcher.Start(typeof(App).Assembly);
             // A first start with the API unreachable ends on the configuration error; its retry,
-            // once the API is up, loads the configuration (StartTests reads what was seen).
+            // once the API is up, loads the configuration (StartTests reads what was seen after each).
             WaitUntil(() => !RootModel.IsLoading && RootModel.PlaceHolderRetryCommand != null);
             FirstStartMessage = Ui(() => RootModel.PlaceHolderMessageTitle);
             Api.Start(8778, DataFile());
             Ui(() => RootModel.PlaceHolderRetryCommand.Execute(null));
             WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState);
+            RetryMessage = Ui(() => RootModel.PlaceHolderMessageTitle);
+            RetryAction = Ui(() => RootModel.PlaceHolderRetryCommand);
         }
 
         public string FirstStartMessage { get; }
+        public string RetryMessage { get; }
+        public ICommand RetryAction { get; }
 
         public static RootViewModel RootModel => RootViewModel.Instance;
         public static IUserInfoManager User => IoC.Get<IUserInfoManager>();

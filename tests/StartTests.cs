@@ -29,11 +29,8 @@ namespace Silverlight_renroto.Tests
         [Fact]
         public void StartReachesTheNotSignedInPlaceholder()
         {
-            Ui(() => User.Logout().Wait(0));
-            WaitUntil(() => RootModel.UserAuthenticated == UserAuthenticatedStates.NotAuthenticatedState);
-            Assert.Equal(PlaceHolderStates.MessageState, Ui(() => RootModel.PlaceHolderState));
-            Assert.Equal("You are not signed in", Ui(() => RootModel.PlaceHolderMessageTitle));
-            Assert.Same(RootModel.LoginCommand, Ui(() => RootModel.PlaceHolderRetryCommand));
+            Assert.Equal("You are not signed in", app.RetryMessage);
+            Assert.Same(RootModel.LoginCommand, app.RetryAction);
         }
 
         [Fact]

@@ -866,11 +866,11 @@ namespace Silverlight_renroto.ViewModels
             }
             finally
             {
+                // The auth state is recomputed first because it depends on whether a configuration
+                // now exists, and the placeholder redrawn below reads it.
+                RefreshUserAuthenticatedState();
                 SetLoading(false);
                 IsLoadingConfiguration = false;
-                // The auth state is recomputed afterwards because it depends on whether a
-                // configuration now exists.
-                RefreshUserAuthenticatedState();
             }
         }
 
