@@ -135,6 +135,16 @@ namespace Silverlight_renroto.Tests
         }
 
         [Fact]
+        public void ADownloadedFilmPlaysWithItsKeptManifestsStreamsAndItsOtherAudioLanguageIsSelectedOnChoice()
+        {
+            var mark = app.PrintedCount;
+            var player = PlayF1();
+            Assert.Equal("Auto,3000 kbps,1000 kbps|HD", Ui(() => string.Join(",", player.AvailableVideoQualities.Select(q => q.DisplayName)) + "|" + player.VideoQualityLabel));
+            Ui(() => player.SelectedAudioTrack = player.AudioTracks[1]);
+            WaitUntil(() => app.PrintedSince(mark).Contains("player: streams video, audio_en"));
+        }
+
+        [Fact]
         public void AnAdaptiveStreamGivesTheQualityChoiceItsLabelAndItsTextTrack()
         {
             var mark = app.PrintedCount;

@@ -247,8 +247,10 @@ namespace Microsoft.SilverlightMediaFramework.Core
                 if (item.StreamSource == null && item.DeliveryMethod.HasFlag(DeliveryMethods.AdaptiveStreaming))
                 {
                     ActiveAdaptiveMediaPlugin = new AdaptivePlugin(null);
-                    string cached = (SelectAdaptiveCacheProvider() as SmoothStreamingCacheImpl)?.AssetInfo?.FilePath;
+                    var cache = SelectAdaptiveCacheProvider() as SmoothStreamingCacheImpl;
+                    string cached = cache?.AssetInfo?.FilePath;
                     path = File.Exists(cached) ? cached : path;
+                    manifest = File.Exists(cache?.ManifestPath) ? XDocument.Load(cache.ManifestPath) : null;
                 }
                 Launcher.Print("player: open " + (item.StreamSource != null ? (item.StreamSource as FileStream)?.Name ?? "stream" : path ?? uri?.OriginalString));
                 if (item.StreamSource != null)

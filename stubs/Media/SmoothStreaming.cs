@@ -1,6 +1,7 @@
 // Stand-in of the Smooth Streaming client (streams and tracks of a manifest) and of the offline cache of adaptive films.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -70,7 +71,8 @@ namespace Microsoft.MediaPlatform.EnhancedMovies.Cache
         public string FilePath { get; }
     }
 
-    // A cache provider for the player: an asset with a local file is played from it instead of the network.
+    // A cache provider for the player: an asset with a local file is played from it instead of the network,
+    // with the manifest kept beside that file (name.ismc).
     public class SmoothStreamingCacheImpl
     {
         public SmoothStreamingCacheImpl(AssetInfo assetInfo, SmoothStreamingMediaElement mediaElement)
@@ -81,6 +83,8 @@ namespace Microsoft.MediaPlatform.EnhancedMovies.Cache
         public AssetInfo AssetInfo { get; private set; }
 
         public void InitAssetInfo(AssetInfo assetInfo) => AssetInfo = assetInfo;
+
+        internal string ManifestPath => Path.ChangeExtension(AssetInfo?.FilePath, ".ismc");
     }
 
     public class PIFFAssetLog

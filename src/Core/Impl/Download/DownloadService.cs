@@ -15,7 +15,7 @@ using Silverlight_renroto.Core.Services;
 
 namespace Silverlight_renroto.Core.Impl.Download
 {
-    /// <summary>A recorded film and where its files go: the poster, the subtitles, then the media file.</summary>
+    /// <summary>A recorded film and where its files go: the poster, the subtitles, the stream's manifest, then the media file.</summary>
     [DataContract]
     public class DownloadRecord
     {
@@ -33,6 +33,8 @@ namespace Silverlight_renroto.Core.Impl.Download
         internal VideoVersion Version => Video.Versions?.FirstOrDefault(v => v.StreamingUri != null);
         internal string ImagePath => Path.Combine(Folder, Video.Id + ThumbnailSuffix);
         internal string MoviePath => Path.Combine(Folder, Video.Id + Extension(Version?.StreamingUri, ".mp4"));
+        /// <summary>A Smooth Streaming film's manifest, kept beside its media file for the offline cache.</summary>
+        internal string ManifestPath => Path.ChangeExtension(MoviePath, ".ismc");
 
         internal string SubtitlePath(VideoSubtitle subtitle)
         {
@@ -48,6 +50,8 @@ namespace Silverlight_renroto.Core.Impl.Download
                     files.Add((Video.Id + ThumbnailSuffix, Video.PosterUrl, ImagePath));
                 foreach (var s in Version?.Subtitles?.Where(s => s.Url != null) ?? new VideoSubtitle[0])
                     files.Add((Video.Id + "_" + s.Lang, s.Url, SubtitlePath(s)));
+                if (Version != null && MediaUri(Version.StreamingUri) != Version.StreamingUri)
+                    files.Add((Video.Id + "_manifest", Version.StreamingUri, ManifestPath));
                 if (Version != null)
                     files.Add((Video.Id, MediaUri(Version.StreamingUri), MoviePath));
                 return files;
