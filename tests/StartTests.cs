@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using NExtensions.InversionOfControl;
-using Silverlight_renroto.ViewModels;
 using Xunit;
 using static Silverlight_renroto.Tests.AppFixture;
 
