@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -85,6 +86,19 @@ namespace Silverlight_renroto.Tests
             Assert.StartsWith("drm-f3-", Ui(() => ((RenrotoPlaylistItem)PlayerModel.MediaPlaylist[0]).LicenseAcquirer.ChallengeCustomData));
             Answer("Licence error");
             WaitUntil(() => !Shown);
+        }
+
+        [Fact]
+        public void ExitWhileTheDrmTokenIsAskedLeavesNoPlaylistBehind()
+        {
+            var f3 = Film("f3");
+            Ui(() =>
+            {
+                IoC.Get<IMessenger>().Send(new VideoPlayMessage(f3.Video, timecode: 30));
+                PlayerModel.ExitCommand.Execute(null);
+            });
+            Thread.Sleep(1000);
+            Assert.True(Ui(() => PlayerModel.MediaPlaylist == null && Top == null));
         }
 
         [Fact]

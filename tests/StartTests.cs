@@ -1,7 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
+using GalaSoft.MvvmLight.Messaging;
 using NExtensions.InversionOfControl;
+using Silverlight_renroto.Core.Impl.Configuration;
+using Silverlight_renroto.Core.Messaging;
+using Silverlight_renroto.Core.Services;
+using Silverlight_renroto.ViewModels;
 using Xunit;
 using static Silverlight_renroto.Tests.AppFixture;
 
@@ -30,6 +35,30 @@ namespace Silverlight_renroto.Tests
         {
             Assert.Equal("You are not signed in", app.RetryMessage);
             Assert.Same(RootModel.LoginCommand, app.RetryAction);
+        }
+
+        [Fact]
+        public void ASignedInUsersRetryAfterAStartWithoutConfigurationLoadsTheirFilms()
+        {
+            SignInAlice();
+            app.Api.Stop();
+            try
+            {
+                // A start that found no stored configuration and no API, the user signed in.
+                Ui(() =>
+                {
+                    typeof(ConfigurationManager).GetProperty("ApiConfiguration").SetValue(IoC.Get<IConfigurationManager>(), null);
+                    Messenger.Default.Send(new AuthenticatedUserChangedMessage(true));
+                });
+                WaitUntil(() => !RootModel.IsLoading && RootModel.PlaceHolderRetryCommand != null);
+            }
+            finally
+            {
+                app.Api.Start(8778, DataFile());
+            }
+            Ui(() => RootModel.PlaceHolderRetryCommand.Execute(null));
+            WaitUntil(() => !RootModel.IsLoading && RootModel.Videos.Count == 4 && RootModel.UserAuthenticated == UserAuthenticatedStates.AuthenticatedState);
+            Assert.Equal("/Movies/MoviesPage", PageUri);
         }
 
         [Fact]

@@ -648,12 +648,12 @@ namespace Silverlight_renroto.ViewModels
                     AddVideosToLocalStore(movies);
                     IoC.Get<IUserInfoManager>().SaveUserVideosCollection(movies);
 
-                    // During a device-limit block an empty video list is taken to mean the server
-                    // is still refusing, so the method returns before the last-played and playlist
-                    // steps. A non-empty list lifts the block and closes the device popup.
+                    // During a device-limit block an empty video list from the server is taken to
+                    // mean the server is still refusing, so the method returns before the last-played
+                    // and playlist steps. A non-empty list lifts the block and closes the device popup.
                     if (HasTooMuchDevices)
                     {
-                        var isFirstLogin = Videos.Any() ? false : true;
+                        var isFirstLogin = movies.Any() ? false : true;
                         if (!isFirstLogin)
                         {
                             UserAuthenticated = UserAuthenticatedStates.AuthenticatedState;
@@ -719,15 +719,15 @@ namespace Silverlight_renroto.ViewModels
                 NavigateToPlaceHolderPage();
                 PlaceHolderRetryButtonStyle = (Style)Application.Current.Resources["DarkActionButtonStyle"];
 
-                // Both branches retry the same configuration load and differ only in the wording
-                // of the message.
+                // Both branches retry the same start (configuration, then records and films) and
+                // differ only in the wording of the message.
                 if (loadConfigurationResult == LoadConfigurationResult.Failed_InternetAccessError)
                 {
                     PlaceHolderMessageTitle = configurationHelper.TextResources["firstlaunch_error_no_internet_title"];
                     PlaceHolderMessageContent = configurationHelper.TextResources["firstlaunch_error_no_internet_message"];
 
                     PlaceHolderRetryText = configurationHelper.TextResources["firstlaunch_error_retry_text"];
-                    PlaceHolderRetryCommand = new RelayCommand(() => TryLoadRequiredConfigurationsAsync().NotAwaited());
+                    PlaceHolderRetryCommand = new RelayCommand(() => Initialize().NotAwaited());
                 }
                 else
                 {
@@ -735,7 +735,7 @@ namespace Silverlight_renroto.ViewModels
                     PlaceHolderMessageContent = configurationHelper.TextResources["firstlaunch_error_message"];
 
                     PlaceHolderRetryText = configurationHelper.TextResources["firstlaunch_error_retry_text"];
-                    PlaceHolderRetryCommand = new RelayCommand(() => TryLoadRequiredConfigurationsAsync().NotAwaited());
+                    PlaceHolderRetryCommand = new RelayCommand(() => Initialize().NotAwaited());
                 }
                 PlaceHolderState = PlaceHolderStates.MessageState;
             }

@@ -400,6 +400,7 @@ namespace Silverlight_renroto.Views.Player
             Application.Current.Host.Content.IsFullScreen = false;
 
             CurrentVideo = null;
+            MediaPlaylist?.FirstOrDefault()?.StreamSource?.Dispose();
             MediaPlaylist = null;
         }
 
@@ -436,6 +437,8 @@ namespace Silverlight_renroto.Views.Player
 
         private async Task LoadSourceAsync()
         {
+            VideoItem video = CurrentVideo;
+            this.MediaPlaylist?.FirstOrDefault()?.StreamSource?.Dispose();
             this.MediaPlaylist = null;
 
             if (this.Player != null)
@@ -463,6 +466,12 @@ namespace Silverlight_renroto.Views.Player
                 {
                     // DRM information, only needed for streaming
                     string drmLicenseRequestToken = await IoC.Get<IVideoWebService>().GetDrmTokenForVideoAsync(CurrentVideo.Id, DrmType.PlayReady);
+                    // The user may have exited or chosen another video meanwhile; that load goes on
+                    // alone.
+                    if (CurrentVideo != video)
+                    {
+                        return;
+                    }
 
                     item.LicenseAcquirer = new LicenseAcquirer
                                                {
@@ -473,9 +482,8 @@ namespace Silverlight_renroto.Views.Player
                 if (item.DeliveryMethod == DeliveryMethods.AdaptiveStreaming)
                 {
                     // Smooth Streaming needs the "/manifest" suffix appended to a bare ".ism"
-                    // endpoint; this EndsWith is case-sensitive, unlike the one used for
-                    // DeliveryMethod.
-                    item.MediaSource = streamingUri.OriginalString.EndsWith("ism")
+                    // endpoint, in any case, as for DeliveryMethod.
+                    item.MediaSource = streamingUri.OriginalString.EndsWith("ism", StringComparison.OrdinalIgnoreCase)
                                            ? new Uri(streamingUri + "/manifest")
                                            : streamingUri;
                 }
@@ -550,6 +558,10 @@ namespace Silverlight_renroto.Views.Player
                         MediaElement mediaElement = PrerollMediaElement;
 
                         Stream stream = await configurationManager.GetStoredPreroll();
+                        if (CurrentVideo != video)
+                        {
+                            return;
+                        }
                         mediaElement.SetSource(stream);
                     }
                     catch
@@ -651,6 +663,11 @@ namespace Silverlight_renroto.Views.Player
                     // The licence check is awaited before marking the video played and starting
                     // it.
                     await IoC.Get<ILicensesManager>().CheckLicense(kid.Value);
+                    // The player may have been closed meanwhile.
+                    if (CurrentVideo == null)
+                    {
+                        return;
+                    }
                 }
 
                 if (Player.IsDownloading && CurrentVideo?.ProgressValue == 100)
