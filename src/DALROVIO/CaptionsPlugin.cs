@@ -90,9 +90,9 @@ namespace Silverlight_renroto.DALROVIO
 			{
 				return false;
 			}
-			// A web track is matched on its full absolute URI and a local track on its file path.
-			// The Uri wins when both are set.
-			string path = subtitle.Uri?.AbsoluteUri ?? subtitle.FilePath;
+			// A web track is matched on its URI's path, without query or fragment, and a local
+			// track on its file path. The Uri wins when both are set.
+			string path = subtitle.Uri?.AbsolutePath ?? subtitle.FilePath;
 			return path.EndsWith(XmlExtension) || path.EndsWith(TtmlExtension);
 		}
 
@@ -120,8 +120,9 @@ namespace Silverlight_renroto.DALROVIO
 		public void SelectCaptionsTrack(string captionsKey, CancellationToken token)
 		{
 			CaptionTrack track;
-			// A null, empty or unknown key does nothing, so the current captions stay on screen.
-			if (string.IsNullOrEmpty(captionsKey) || !this.Tracks.TryGetValue(captionsKey, out track))
+			// A null, empty or unknown key, or no tracks loaded yet, does nothing, so the current
+			// captions stay on screen.
+			if (string.IsNullOrEmpty(captionsKey) || this.Tracks == null || !this.Tracks.TryGetValue(captionsKey, out track))
 			{
 				return;
 			}
@@ -164,11 +165,12 @@ namespace Silverlight_renroto.DALROVIO
 		private void PlayerOnPlaylistItemChanged(object sender, CustomEventArgs<PlaylistItem> e)
 		{
 			// The previous item's captions are cleared even when the new item has no subtitles. In
-			// that case Tracks keeps the previous dictionary.
+			// that case Tracks is set to null as well, so none of the previous item's tracks can be selected.
 			this.player.Captions.Clear();
 			this.playlistItem = e.Value as RenrotoPlaylistItem;
 			if (this.playlistItem?.Subtitles == null)
 			{
+				this.Tracks = null;
 				return;
 			}
 			// Subtitle keys must be unique and non-null, since ToDictionary throws otherwise. Each

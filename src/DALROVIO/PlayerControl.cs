@@ -820,10 +820,18 @@ namespace Silverlight_renroto.DALROVIO
         private void PlayerControlLoaded(object sender, RoutedEventArgs e)
         {
             Loaded -= PlayerControlLoaded;
+            Unloaded += PlayerControlUnloaded;
             // The key handler is attached to the root visual so shortcuts work without the player
-            // having focus. Loaded is unsubscribed first, so the handler is attached only once
-            // even if the control loads again.
+            // having focus. Loaded is unsubscribed until the control unloads, which detaches the
+            // handler, so it is attached once per load and a removed player no longer handles keys.
             Application.Current.RootVisual.AddHandler(KeyDownEvent, new KeyEventHandler(OnKeyDown), false);
+        }
+
+        private void PlayerControlUnloaded(object sender, RoutedEventArgs e)
+        {
+            Unloaded -= PlayerControlUnloaded;
+            Loaded += PlayerControlLoaded;
+            Application.Current.RootVisual.RemoveHandler(KeyDownEvent, new KeyEventHandler(OnKeyDown));
         }
 
         private void RefreshDownloadAndOfflineProperty()

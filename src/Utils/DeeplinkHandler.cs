@@ -93,7 +93,7 @@ namespace Silverlight_renroto.Utils
 
 					string content = s.Replace(appScheme, string.Empty);
 					content = content.Trim(new[] { ' ', '/' });
-					if (string.IsNullOrEmpty(content)) break;
+					if (string.IsNullOrEmpty(content)) continue;
 
 					string queryStr;
 					DeeplinkActions action;
@@ -268,7 +268,8 @@ namespace Silverlight_renroto.Utils
 			.Split(new[] { '&' })
 			.Select(s1 => s1.Split(new[] { '=' }))
 			.Where(a => a != null && a.Length > 1)
-			.ToDictionary(a => a[0].ToLower(), a => a[1]);
+			.GroupBy(a => a[0].ToLower())
+			.ToDictionary(g => g.Key, g => g.First()[1]);
         }
 		
 		private static void InputParameterCheckerInputParameterDetected(object sender, InputParameterEventArgs e)

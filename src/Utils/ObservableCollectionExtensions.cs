@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using GalaSoft.MvvmLight.Messaging;
@@ -131,11 +132,11 @@ namespace Silverlight_renroto.Utils
                         continue;
                     }
 
-                    // IndexOf finds the first equal item, so duplicates in the source match the
-                    // earliest copy at or after index.
-                    var indexOf = target.IndexOf(sItem);
+                    // The first equal item at or after index is the match, so duplicates in the
+                    // source match their own copies; with none, indexOf is the target's count.
+                    var indexOf = index + target.Skip(index).TakeWhile(t => !Equals(t, sItem)).Count();
 
-                    if (indexOf >= 0)
+                    if (indexOf < target.Count)
                     {
                         // Items in the target that sit before the match are removed. Example:
                         // target [a,x,b], source [a,b]: at index 1, b is at 2, so x is removed.

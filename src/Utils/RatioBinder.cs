@@ -46,6 +46,8 @@ namespace Silverlight_renroto.Utils
 
 		private void OnReferenceElementChanged(FrameworkElement oldValue, FrameworkElement newValue)
 		{
+				if (oldValue != null)
+					oldValue.SizeChanged -= ReferenceElementSizeChanged;
 				if (ReferenceElement == null)
 					return;
 				ReferenceElement.SizeChanged += ReferenceElementSizeChanged;
@@ -56,7 +58,7 @@ namespace Silverlight_renroto.Utils
 			if (targetElement == null)
 					return;
 				targetElement.MaxWidth = Math.Min(e.NewSize.Width,MaxWidth);
-				targetElement.MaxHeight = targetElement.MaxWidth / e.NewSize.Width * e.NewSize.Height;
+				targetElement.MaxHeight = e.NewSize.Width > 0 ? targetElement.MaxWidth / e.NewSize.Width * e.NewSize.Height : 0;
 		}
 	}
 }

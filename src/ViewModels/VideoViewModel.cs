@@ -80,7 +80,7 @@ namespace Silverlight_renroto.ViewModels
         this.ComputePlaybackProgression();
       }
       this.messageListener = new Listener(this);
-      // This runs even when video is null, and it dereferences Video.
+      // This runs even when video is null.
       this.SetVideoDownloadStateAndProgress();
     }
 
@@ -465,9 +465,9 @@ namespace Silverlight_renroto.ViewModels
 
     private void SetVideoDownloadStateAndProgress()
     {
-      // Throws a NullReferenceException when Video is null. The parameterless constructor, and the
-      // other constructor given a null video, still reach this call with Video unset.
-      VideoItem recordedVideo = IoC.Get<IRecordedVideosManager>().RecordedVideos.FirstOrDefault(v => v.Id == this.Video.Id);
+      // The other constructor given a null video still reaches this call with Video unset; no
+      // record matches it then.
+      VideoItem recordedVideo = IoC.Get<IRecordedVideosManager>().RecordedVideos.FirstOrDefault(v => v.Id == this.Video?.Id);
       this.DownloadState = recordedVideo?.State ?? DownloadState.NOT_AVAILABLE;
       this.DownloadProgress = recordedVideo?.ProgressValue ?? 0;
     }

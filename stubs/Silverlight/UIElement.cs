@@ -1,4 +1,4 @@
-// Stand-in of Silverlight's UIElement and FrameworkElement: element tree, Loaded when rooted, names, resources; no layout.
+// Stand-in of Silverlight's UIElement and FrameworkElement: element tree, Loaded when rooted and Unloaded when removed, names, resources; no layout.
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
@@ -148,6 +148,7 @@ namespace System.Windows
             {
                 child.Unload();
             }
+            (this as FrameworkElement)?.RaiseUnloaded();
         }
 
         // The Text of the TextBlocks in this tree, for what the launcher prints.
@@ -187,9 +188,11 @@ namespace System.Windows
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
 
         public event RoutedEventHandler Loaded;
+        public event RoutedEventHandler Unloaded;
         public event SizeChangedEventHandler SizeChanged;
 
         internal void RaiseLoaded() => Loaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
+        internal void RaiseUnloaded() => Unloaded?.Invoke(this, new RoutedEventArgs { OriginalSource = this });
 
         public object FindName(string name)
         {
