@@ -36,14 +36,14 @@ namespace Silverlight_renroto
 
             var root = (FrameworkElement)App.Current.RootVisual;
 
-            SizeChangedEventHandler sizeHdler = (s, e) =>
+            SizeChangedEventHandler sizeHandler = (s, e) =>
             {
                 // Only the width change is applied: if the root grows by 40 px, the popup moves 40
                 // px right, keeping its distance from the right edge.
                 popup.HorizontalOffset += e.NewSize.Width - e.PreviousSize.Width;
             };
 
-            root.SizeChanged += sizeHdler;
+            root.SizeChanged += sizeHandler;
 
             EventHandler closedEvt = null;
             // Detaches all three handlers when the popup closes, so each call to OpenPopup leaves
@@ -52,7 +52,7 @@ namespace Silverlight_renroto
                 {
                     App.Current.MainWindow.Content.RemoveHandler(UIElement.MouseLeftButtonDownEvent, mouseEventDelegate);
                     popup.Closed -= closedEvt;
-                    root.SizeChanged -= sizeHdler;
+                    root.SizeChanged -= sizeHandler;
                 };
 
             popup.Closed += closedEvt;

@@ -23,7 +23,7 @@ namespace Silverlight_renroto.Services
       /// for 5 seconds.
       /// </summary>
       private const int notificationDuration = 5000;
-      private NotificationWindow currenNotification;
+      private NotificationWindow currentNotification;
       private bool hasActiveNotification;
 
       /// <summary>
@@ -59,7 +59,7 @@ namespace Silverlight_renroto.Services
                      hdl = (s, e) => {
 
                         notifWindow.Closed -= hdl;
-                        currenNotification = null;
+                        currentNotification = null;
                         this.hasActiveNotification = false;
 
                         // Show the next pending notification, if any.
@@ -73,7 +73,7 @@ namespace Silverlight_renroto.Services
                      };
 
                      notifWindow.Closed += hdl;
-                     currenNotification = notifWindow;
+                     currentNotification = notifWindow;
 
                      // Show our popup
                      notifWindow.Show(notificationDuration);

@@ -23,13 +23,13 @@ namespace Silverlight_renroto.UserControls
             set { SetValue(CancelButtonLabelProperty, value); }
         }
 
-        public static readonly DependencyProperty CancelVisibiltyProperty =
+        public static readonly DependencyProperty CancelVisibilityProperty =
             DependencyProperty.Register("CancelVisibility", typeof(Visibility), typeof(MessageWindow), new PropertyMetadata(Visibility.Collapsed));
 
         public Visibility CancelVisibility
         {
-            get { return (Visibility)GetValue(CancelVisibiltyProperty); }
-            set { SetValue(CancelVisibiltyProperty, value); }
+            get { return (Visibility)GetValue(CancelVisibilityProperty); }
+            set { SetValue(CancelVisibilityProperty, value); }
         }
 
         public static readonly DependencyProperty OkButtonLabelProperty =

@@ -25,9 +25,9 @@ namespace Silverlight_renroto.UserControls
             // too. Without this, hover or pressed states stay on the tile's buttons.
             if (e.NewState.Name == "Normal")
             {
-                foreach (Button area in (sender as Grid).Descendants<Button>())
+                foreach (Button button in (sender as Grid).Descendants<Button>())
                 {
-                    VisualStateManager.GoToState(area, "Normal", true);
+                    VisualStateManager.GoToState(button, "Normal", true);
                 }
             }
         }
