@@ -448,7 +448,7 @@ namespace Silverlight_renroto.DALROVIO
                         var thirty = TimeSpan.FromSeconds(30);
                         // Jumping back 30 s is clamped at zero. At 0:20 this seeks to 0:00, not to
                         // a negative time.
-                        SeekToPosition(PlaybackPosition > thirty ? PlaybackPosition.Subtract(thirty) : TimeSpan.FromSeconds(0));
+                        SeekToPosition(PlaybackPosition > thirty ? PlaybackPosition.Subtract(thirty) : TimeSpan.Zero);
                         break;
                     case Key.Right:
                         TimeSpan fastforward = PlaybackPosition.Add(TimeSpan.FromSeconds(30));
@@ -508,7 +508,7 @@ namespace Silverlight_renroto.DALROVIO
         {
             // Only clicks whose source is the MediaElement count. Clicks on the controls never
             // play, pause or change fullscreen.
-            if (!(e.OriginalSource as FrameworkElement is MediaElement))
+            if (!(e.OriginalSource is MediaElement))
             {
                 return;
             }
@@ -573,17 +573,16 @@ namespace Silverlight_renroto.DALROVIO
         /// </summary>
         protected override object SelectAdaptiveCacheProvider()
         {
-            var currentPlaylist = CurrentPlaylistItem;
-            string name = (string)currentPlaylist.CustomMetadata.Where(a => a.Key == "id").Select(a => a.Value).FirstOrDefault();
-            string filePath = (string)currentPlaylist.CustomMetadata
+            string name = (string)CurrentPlaylistItem.CustomMetadata.Where(a => a.Key == "id").Select(a => a.Value).FirstOrDefault();
+            string filePath = (string)CurrentPlaylistItem.CustomMetadata
                     .Where(a => a.Key == "filepath")
                     .Select(a => a.Value)
                     .FirstOrDefault();
-            var assetInfo = new AssetInfo(name, filePath, new List<Uri> { currentPlaylist.MediaSource }, 0, null, 50);
+            var assetInfo = new AssetInfo(name, filePath, new List<Uri> { CurrentPlaylistItem.MediaSource }, 0, null, 50);
             bool streaming;
             // If "streaming" is missing or not a valid bool, the item is treated as not streaming,
             // which means it is downloading.
-            if (!bool.TryParse((string)currentPlaylist.CustomMetadata
+            if (!bool.TryParse((string)CurrentPlaylistItem.CustomMetadata
                 .Where(a => a.Key == "streaming")
                 .Select(a => a.Value)
                 .FirstOrDefault(), out streaming))
@@ -591,7 +590,7 @@ namespace Silverlight_renroto.DALROVIO
                 streaming = false;
             }
 
-            var mediaElement = ((IMediaPlugin)ActiveAdaptiveMediaPlugin).VisualElement as SmoothStreamingMediaElement;
+            var mediaElement = ActiveAdaptiveMediaPlugin.VisualElement as SmoothStreamingMediaElement;
 
             var cacheProvider = new SmoothStreamingCacheImpl(assetInfo, mediaElement);
 
@@ -599,7 +598,7 @@ namespace Silverlight_renroto.DALROVIO
             // progress no longer moves this player's bars.
             if (currentDownloader != null)
             {
-                currentDownloader.DownloadProgress -= mgr_DownloadProgress;
+                currentDownloader.DownloadProgress -= currentDownloader_DownloadProgress;
             }
 
             currentDownloader = SmoothStreamingCacheManager
@@ -609,7 +608,7 @@ namespace Silverlight_renroto.DALROVIO
             IsDownloading = !streaming;
             if (IsDownloading)
             {
-                currentDownloader.DownloadProgress += mgr_DownloadProgress;
+                currentDownloader.DownloadProgress += currentDownloader_DownloadProgress;
                 // This starts from the progress already logged, so a resumed download does not
                 // show 0 until its next event.
                 HandleDownloadProgress(currentDownloader.AssetLog.TotalProgress);
@@ -670,7 +669,7 @@ namespace Silverlight_renroto.DALROVIO
             }
         }
 
-        private void mgr_DownloadProgress(object sender, PIFFDownloadProgressEventArgs e)
+        private void currentDownloader_DownloadProgress(object sender, PIFFDownloadProgressEventArgs e)
         {
             HandleDownloadProgress(e.TotalPercentDownloaded);
         }
@@ -765,18 +764,18 @@ namespace Silverlight_renroto.DALROVIO
             // never show together.
             SelectMediaStream(null, StreamType.Text);
             CaptionsVisibility = FeatureVisibility.Visible;
-            var smoothPlugin =
+            var captionsPlugin =
                 PluginsManager.GenericPluginsImport?.Where(l => l.IsValueCreated)
                 .Select(l => l.Value)
                 .OfType<CaptionsPlugin>()?
                 .FirstOrDefault();
             // If no CaptionsPlugin has been created yet, the selection is dropped and only the
             // cleared, visible caption area remains.
-            if (smoothPlugin == null)
+            if (captionsPlugin == null)
             {
                 return;
             }
-            smoothPlugin.SelectCaptionsTrack(newValue.Key, captionTrackSelectionTokenSource.Token);
+            captionsPlugin.SelectCaptionsTrack(newValue.Key, captionTrackSelectionTokenSource.Token);
         }
 
         private bool IsSelectedAudioStream(StreamInfo a)
@@ -792,7 +791,7 @@ namespace Silverlight_renroto.DALROVIO
         {
             // There is nothing to change until a Smooth Streaming element is playing a video
             // track.
-            var stream = (((IMediaPlugin)ActiveAdaptiveMediaPlugin)?.VisualElement as SmoothStreamingMediaElement)?.VideoPlaybackTrack?.Stream;
+            var stream = (ActiveAdaptiveMediaPlugin?.VisualElement as SmoothStreamingMediaElement)?.VideoPlaybackTrack?.Stream;
             if (stream == null)
             {
                 return;
@@ -857,7 +856,7 @@ namespace Silverlight_renroto.DALROVIO
                 stream.IsEnabled = true;
             }
 
-            ((IMediaPlugin)smoothPlugin).UpdateSegment(smoothPlugin.CurrentSegment, true);
+            smoothPlugin.UpdateSegment(smoothPlugin.CurrentSegment, true);
         }
     }
 }
