@@ -282,7 +282,4 @@ namespace Silverlight_renroto.DALROVIO
 			}
 		}
 	}
-	#pragma warning restore CS0169 // The field 'CaptionsPlugin.PluginLoaded' is never used
-	#pragma warning restore CS0067 // The event 'CaptionsPlugin.PluginUnloadFailed' is never used
-	#pragma warning restore CS0169 // The field 'CaptionsPlugin.PluginUnloaded' is never used
 }

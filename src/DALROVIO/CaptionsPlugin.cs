@@ -176,7 +176,7 @@ namespace Silverlight_renroto.DALROVIO
 			// Subtitle keys must be unique and non-null, since ToDictionary throws otherwise. Each
 			// CaptionTrack starts loading in its constructor, so every track of the item loads at
 			// once.
-			this.Tracks = ((IEnumerable<SubtitleData>)this.playlistItem.Subtitles)
+			this.Tracks = this.playlistItem.Subtitles
 				.ToDictionary(s => s.Key, s => new CaptionTrack(s.Uri, s.FilePath));
 		}
 	}

@@ -12,7 +12,7 @@ namespace Silverlight_renroto.UserControls
         /// Command Dependency Property
         /// </summary>
         public static readonly DependencyProperty CommandProperty =
-            DependencyProperty.Register("Command", typeof(ICommand), typeof(UserInfo), new PropertyMetadata((ICommand)null, (o, args) =>
+            DependencyProperty.Register("Command", typeof(ICommand), typeof(UserInfo), new PropertyMetadata(null, (o, args) =>
                                                                                                                                 {
                                                                                                                                     // The callback copies each new value onto the inner
                                                                                                                                     // Button. Setting the property to null clears the

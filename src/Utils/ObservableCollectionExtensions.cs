@@ -102,7 +102,7 @@ namespace Silverlight_renroto.Utils
                                                               {
                                                                   // Nothing is copied unless the source also
                                                                   // implements IList<T>.
-                                                                  SynchronizeCollections((object) source as IList<T>,
+                                                                  SynchronizeCollections(source as IList<T>,
                                                                                          targetCollection);
                                                               });
             }
