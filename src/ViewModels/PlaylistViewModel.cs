@@ -26,7 +26,6 @@ namespace Silverlight_renroto.ViewModels
         private ObservableCollection<VideoViewModel> videos;
 
         private string videosCountText;
-        private IGrouping<OfflinePlaylistData, VideoViewModel> p;
 
         public PlaylistViewModel(int id, string name, IEnumerable<VideoViewModel> videos, bool isOfflineBuild = false)
         {
@@ -112,7 +111,7 @@ namespace Silverlight_renroto.ViewModels
             set
             {
                 videos = value;
-                ObservableObjectExtensions.RaisePropertyChanged(this, "Videos");
+                RaisePropertyChanged("Videos");
             }
         }
 

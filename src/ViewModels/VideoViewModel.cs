@@ -87,11 +87,11 @@ namespace Silverlight_renroto.ViewModels
     /// <summary>
     /// Initializes a new instance of the VideoViewModel class.
     /// </summary>
-    public VideoViewModel(VideoItem video, Playlist up) :
+    public VideoViewModel(VideoItem video, Playlist playlist) :
       this(video)
     {
       // A null playlist throws here, after the base constructor has already run.
-      this.PlaylistId = up.Id;
+      this.PlaylistId = playlist.Id;
     }
 
     #endregion Constructors
@@ -522,10 +522,10 @@ namespace Silverlight_renroto.ViewModels
       {
         // The first version with a positive timecode supplies the resume position. If none has
         // one, PlaybackTimeCode keeps its earlier value.
-        VideoVersion license = this.Versions.FirstOrDefault(v => v.Timecode > 0);
-        if (license != null)
+        VideoVersion version = this.Versions.FirstOrDefault(v => v.Timecode > 0);
+        if (version != null)
         {
-          this.PlaybackTimeCode = (int)license.Timecode;
+          this.PlaybackTimeCode = (int)version.Timecode;
           // Timecode is in seconds and Duration is in minutes. For example, a timecode of 1800 on
           // a 90-minute film gives 1800 / 5400 = 0.333.
           progression = this.PlaybackTimeCode / TimeSpan.FromMinutes((double)this.Video.Duration).TotalSeconds;

@@ -60,7 +60,7 @@ namespace Silverlight_renroto.Views.Movies
                 {
                     videos.CollectionChanged += VideosCollectionChanged;
                 }
-                ObservableObjectExtensions.RaisePropertyChanged(this, "Videos");
+                RaisePropertyChanged("Videos");
             }
         }
 

@@ -89,7 +89,7 @@ namespace Silverlight_renroto.Views.Player
         private Command<MediaElement> prerollMediaElementLoadedCommand;
         private Stream prerollSource;
         private bool showSuggestions;
-        private System.Threading.CancellationTokenSource suggestionsTcs;
+        private System.Threading.CancellationTokenSource suggestionsCts;
 
         private MediaPluginState previousMediaPluginState = MediaPluginState.Stopped;
 
@@ -152,7 +152,7 @@ namespace Silverlight_renroto.Views.Player
             set
             {
                 endVideoSuggestions = value;
-                ObservableObjectExtensions.RaisePropertyChanged(this, "EndVideoSuggestions");
+                RaisePropertyChanged("EndVideoSuggestions");
             }
         }
 
@@ -167,7 +167,7 @@ namespace Silverlight_renroto.Views.Player
             set
             {
                 hasNextPlaylistItem = value;
-                ObservableObjectExtensions.RaisePropertyChanged(this, "HasNextPlaylistItem");
+                RaisePropertyChanged("HasNextPlaylistItem");
             }
         }
 
@@ -201,7 +201,7 @@ namespace Silverlight_renroto.Views.Player
             set
             {
                 mediaPlaylist = value;
-                ObservableObjectExtensions.RaisePropertyChanged(this, "MediaPlaylist");
+                RaisePropertyChanged("MediaPlaylist");
             }
         }
 
@@ -223,7 +223,7 @@ namespace Silverlight_renroto.Views.Player
             set
             {
                 nextPlaylistItem = value;
-                ObservableObjectExtensions.RaisePropertyChanged(this, "NextPlaylistItem");
+                RaisePropertyChanged("NextPlaylistItem");
             }
         }
 
@@ -321,7 +321,7 @@ namespace Silverlight_renroto.Views.Player
             set
             {
                 showSuggestions = value;
-                ObservableObjectExtensions.RaisePropertyChanged(this, "ShowSuggestions");
+                RaisePropertyChanged("ShowSuggestions");
             }
         }
 
@@ -383,10 +383,10 @@ namespace Silverlight_renroto.Views.Player
                 // Example: 100 min end gives 1 min per unit; at 96 min the ratio is 96 and the
                 // resume position stays zero. An EndPosition under 100 ticks would make the
                 // divisor zero.
-                long position95 = this.player.EndPosition.Ticks / 100;
+                long onePercent = this.player.EndPosition.Ticks / 100;
                 // Playback at 95 percent or more counts as finished and is reported as second 0,
                 // so the next play starts from the beginning instead of resuming near the credits.
-                if (this.player.PlaybackPosition.Ticks / position95 < 95)
+                if (this.player.PlaybackPosition.Ticks / onePercent < 95)
                 {
                     position = this.player.PlaybackPosition;
                 }
@@ -592,7 +592,7 @@ namespace Silverlight_renroto.Views.Player
         {
             // Cancelling the previous token stops a late reply for the old video from overwriting
             // suggestions for the new one.
-            suggestionsTcs?.Cancel();
+            suggestionsCts?.Cancel();
 
             // Compared with false so a missing configuration still allows suggestions.
             if (IoC.Get<IConfigurationManager>()?.ApiConfiguration?.EnableSuggestedFilms == false
@@ -602,9 +602,9 @@ namespace Silverlight_renroto.Views.Player
                 return;
             }
 
-            suggestionsTcs = new System.Threading.CancellationTokenSource();
+            suggestionsCts = new System.Threading.CancellationTokenSource();
 
-            LoadSuggestions(video.Id, suggestionsTcs.Token);
+            LoadSuggestions(video.Id, suggestionsCts.Token);
         }
 
         /// <summary>
