@@ -81,9 +81,9 @@ namespace Silverlight_renroto.Utils
 		#region private methods
 
 
-		private async static void ApplyDeepLinks(string p)
+		private async static void ApplyDeepLinks(string deepLinks)
 		{
-			using (var sr = new StringReader(p))
+			using (var sr = new StringReader(deepLinks))
 			{
 
 				string s;
@@ -226,8 +226,8 @@ namespace Silverlight_renroto.Utils
             VideoItem video = await GetUserVideo(contentId);
 
             if(video == null)return;
-            var vvm = new VideoViewModel{Video = video};
-            vvm.DownloadCommand.Execute(null);
+            var videoViewModel = new VideoViewModel{Video = video};
+            videoViewModel.DownloadCommand.Execute(null);
         }
 
 		private static void HandlePlayAction(LaunchType launchType, string contentId, bool? forceResume = null)
@@ -266,7 +266,7 @@ namespace Silverlight_renroto.Utils
 			return
 			s
 			.Split(new[] { '&' })
-			.Select(s1 => s1.Split(new[] { '=' }))
+			.Select(pair => pair.Split(new[] { '=' }))
 			.Where(a => a != null && a.Length > 1)
 			.GroupBy(a => a[0].ToLower())
 			.ToDictionary(g => g.Key, g => g.First()[1]);

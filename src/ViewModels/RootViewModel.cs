@@ -201,7 +201,7 @@ namespace Silverlight_renroto.ViewModels
                 RaisePropertyChanged("LastPlayedVideo");
                 // The panel shows only for a video with progress above zero; null or zero progress
                 // hides it.
-                CanDisplayLastPlayedVideo = (lastPlayedVideo?.PlaybackProgression ?? 0) > 0 ? true : false;
+                CanDisplayLastPlayedVideo = (lastPlayedVideo?.PlaybackProgression ?? 0) > 0;
             }
         }
 
@@ -318,12 +318,12 @@ namespace Silverlight_renroto.ViewModels
 
         #region METHODS
 
-        public async Task<bool> Login(string text, string password)
+        public async Task<bool> Login(string email, string password)
         {
             try
             {
                 SetLoading(true);
-                return await IoC.Get<IUserInfoManager>().Authenticate(text, password);
+                return await IoC.Get<IUserInfoManager>().Authenticate(email, password);
             }
             finally
             {
@@ -366,8 +366,7 @@ namespace Silverlight_renroto.ViewModels
         {
             // RecordedVideos may be null; downloaded videos count as "has videos" even when the
             // online list is empty.
-            var movies = recordedVideoManager.RecordedVideos?.Any() == true;
-            return movies || Videos.Any();
+            return recordedVideoManager.RecordedVideos?.Any() == true || Videos.Any();
         }
 
         void ClearPlaceHolderMessage()
@@ -653,7 +652,7 @@ namespace Silverlight_renroto.ViewModels
                     // and playlist steps. A non-empty list lifts the block and closes the device popup.
                     if (HasTooMuchDevices)
                     {
-                        var isFirstLogin = movies.Any() ? false : true;
+                        var isFirstLogin = !movies.Any();
                         if (!isFirstLogin)
                         {
                             UserAuthenticated = UserAuthenticatedStates.AuthenticatedState;
@@ -801,14 +800,12 @@ namespace Silverlight_renroto.ViewModels
 
                     // Playlists with a null Videos list are dropped, since the view models below
                     // enumerate it.
-                    var userPlaylists = response.Where(p => p.Videos != null).ToList();
-
-                    UserPlaylists = userPlaylists;
+                    UserPlaylists = response.Where(p => p.Videos != null).ToList();
                     RefreshOfflinePlaylistData(UserPlaylists);
 
-                    foreach (var up in UserPlaylists.Select(up => new PlaylistViewModel(up.Id, up.Name, up.Videos.Select(v => new VideoViewModel(v, up)))))
+                    foreach (var playlist in UserPlaylists.Select(p => new PlaylistViewModel(p.Id, p.Name, p.Videos.Select(v => new VideoViewModel(v, p)))))
                     {
-                        Playlists.Add(up);
+                        Playlists.Add(playlist);
                     }
                 }
 
