@@ -9,8 +9,6 @@ using Microsoft.SilverlightMediaFramework.Utilities.Workarounds;
 using Microsoft.Web.Media.SmoothStreaming;
 using Silverlight_renroto.Core;
 using Silverlight_renroto.Core.Download;
-using Silverlight_renroto.Core.Shell;
-using Silverlight_renroto.Core.ValueConverters;
 using Silverlight_renroto.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using Silverlight_renroto.Core.Model;
 using Silverlight_renroto.Core.Resources;
-using Silverlight_renroto.Messages;
 
 namespace Silverlight_renroto.ViewModels
 {

@@ -6,7 +6,7 @@ using Silverlight_renroto.DALROVIO;
 
 namespace Silverlight_renroto.Core.Model
 {
-    /// <summary>One enum for every name the callers use; names meaning one state are aliases.</summary>
+    /// <summary>The states of a download; names meaning one state are aliases.</summary>
     public enum DownloadState
     {
         NOT_AVAILABLE = 0,

@@ -5,7 +5,6 @@ using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
 using Silverlight_renroto.Core.Messaging;
 using Silverlight_renroto.Core.Model;
-using Silverlight_renroto.Messages;
 using Silverlight_renroto.Utils;
 using Silverlight_renroto.ViewModels;
 using System.Windows;
