@@ -571,16 +571,17 @@ namespace Silverlight_renroto.DALROVIO
         /// </summary>
         protected override object SelectAdaptiveCacheProvider()
         {
-            string name = (string)CurrentPlaylistItem.CustomMetadata.Where(a => a.Key == "id").Select(a => a.Value).FirstOrDefault();
-            string filePath = (string)CurrentPlaylistItem.CustomMetadata
+            var currentPlaylistItem = CurrentPlaylistItem;
+            string name = (string)currentPlaylistItem.CustomMetadata.Where(a => a.Key == "id").Select(a => a.Value).FirstOrDefault();
+            string filePath = (string)currentPlaylistItem.CustomMetadata
                     .Where(a => a.Key == "filepath")
                     .Select(a => a.Value)
                     .FirstOrDefault();
-            var assetInfo = new AssetInfo(name, filePath, new List<Uri> { CurrentPlaylistItem.MediaSource }, 0, null, 50);
+            var assetInfo = new AssetInfo(name, filePath, new List<Uri> { currentPlaylistItem.MediaSource }, 0, null, 50);
             bool streaming;
             // If "streaming" is missing or not a valid bool, the item is treated as not streaming,
             // which means it is downloading.
-            if (!bool.TryParse((string)CurrentPlaylistItem.CustomMetadata
+            if (!bool.TryParse((string)currentPlaylistItem.CustomMetadata
                 .Where(a => a.Key == "streaming")
                 .Select(a => a.Value)
                 .FirstOrDefault(), out streaming))
